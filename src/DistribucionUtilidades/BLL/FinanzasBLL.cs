@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Dapper;
+using DistribucionUtilidades.Models;
+using DistribucionUtilidades.Models.DTO;
+using DistribucionUtilidades.Models.Q;
+using DistribucionUtilidades.Models.VM;
+
+namespace DistribucionUtilidades.BLL
+{
+    public static class FinanzasBLL
+    {
+        #region Proceso e importes
+        public static int CrearProceso(string TipoProceso, string usuario) => throw new NotImplementedException();
+        public static int ValidCargaInicial(int idProceso) => throw new NotImplementedException();
+        public static IList<SocioImporteDTO> GetSociosYExSociosCargaInicial() => throw new NotImplementedException();
+        public static IList<SocioImporteDTO> GetSociosYExSociosEjercicioAnterior(int idProceso) => throw new NotImplementedException();
+        public static CargaDeImportesVM GetCargaDeImportes(int idProceso) => throw new NotImplementedException();
+        public static List<SocioImporteDTO> GetImportesSocios(int idImporteProceso) => throw new NotImplementedException();
+        public static List<SocioImporteDTO> GetAllSociosYExSocios() => throw new NotImplementedException();
+        public static int GetFechaUltimoEjercicio() => throw new NotImplementedException();
+        public static IList<BasicS> GetSociosYExSocios(string q) => throw new NotImplementedException();
+        public static SocioImporteDTO GetDataSocioExSocio(string idPersona) => throw new NotImplementedException();
+        public static bool GuardarImportes(CargaDeImportesVM de, string usuario, int idProceso) => throw new NotImplementedException();
+        public static bool UpdateImportes(CargaDeImportesVM de, string usuario, int idProceso) => throw new NotImplementedException();
+        #endregion
+
+        #region Calculos iniciales
+        public static List<DatosMecanusDTO> GetDatosMecanus(int ejercicio) => throw new NotImplementedException();
+        public static List<SocioImporteDTO> GetCalculosIniciales(int idProceso) => throw new NotImplementedException();
+        public static string GetNotaRevisionCalculosIniciales(int idProceso) => throw new NotImplementedException();
+        public static List<SocioImporteDTO> GetValoresInicialesCargados(int idProceso) => throw new NotImplementedException();
+        public static bool RechazarBonosRetiros(string notaRevision, int idProceso, string usuario) => throw new NotImplementedException();
+        public static bool GuardarValoresIniciales(QValoresIniciales data, string usuario, int idEstado, int idProceso) => throw new NotImplementedException();
+        public static bool GuardarValoresInicialesModificados(QValoresIniciales data, string usuario, int idEstado, int idProceso) => throw new NotImplementedException();
+        #endregion
+
+        #region Impuestos estimados e iteraciones
+        public static DateCombo GetMesUltimaIteracionProceso(int idProceso) => throw new NotImplementedException();
+        public static List<SocioImpuestosDTO> GetImpuestosEstimados(int idProceso) => throw new NotImplementedException();
+        public static List<SocioDistribucionIteracionDTO> GetIteracionProcesoActual(int idProceso) => throw new NotImplementedException();
+        public static List<SocioDistribucionIteracionDTO> GetIteracionProcesoAnterior(int idProceso) => throw new NotImplementedException();
+        public static bool GuardarImpuestosEstimados(CargaImpuestosEstimadosVM cvm, int idProceso, string usuario) => throw new NotImplementedException();
+        public static IList<AvanceDistribucionDTO> GetAvanceDistribucion(int idProceso) => GeneralBLL.ObtenerAvanceDistribucion(idProceso);
+        public static decimal GetTipoCambioActual() => throw new NotImplementedException();
+        public static List<SocioDistribucionIteracionDTO> GetPorcentajesSocios(int idIteracion) => throw new NotImplementedException();
+        public static CargaDeValorDistribucionIteracionVM GetDistribucionIteracion(int idIteracion) => throw new NotImplementedException();
+        public static List<SocioDistribucionIteracionDTO> GetDistribucionIteracionBySocios(int idDistribucionIteracion) => throw new NotImplementedException();
+        public static bool GuardarDistribucionIteracionAlta(CargaDeValorDistribucionIteracionVM vm, int idProceso, int idIteracion, string usuario) => throw new NotImplementedException();
+        public static bool GuardarDistribucionIteracionEdicion(CargaDeValorDistribucionIteracionVM vm, int idProceso, int idIteracion, string usuario) => throw new NotImplementedException();
+        #endregion
+
+        #region Validacion de la distribucion
+        public static List<SocioDistribucionIteracionDTO> GetDistribucionFinalIteracion(int idIteracion) => throw new NotImplementedException();
+        public static bool RechazarGastosRetenciones(string notaRevision, int idIteracion, string usuario, bool rechazoGastos, bool rechazoRetenciones) => throw new NotImplementedException();
+        public static bool AprobacionDistribucion(List<SocioDistribucionIteracionDTO> lista, int idIteracion, string usuario, bool enPesos) => throw new NotImplementedException();
+        #endregion
+
+        #region Ajustes del ejercicio
+        public static List<AjusteEjercicioDTO> GetAjustesSocios(int idProceso) => throw new NotImplementedException();
+        public static bool InsertAjustesEjercicio(CargaAjustesEjercicioVM data, int idProceso, string usuario) => throw new NotImplementedException();
+        public static bool UpdateAjustesEjercicio(CargaAjustesEjercicioVM data, int idProceso, string usuario) => throw new NotImplementedException();
+        public static bool RechazarImpuestosReales(string notaRevision, int idProceso, string usuario) => throw new NotImplementedException();
+        #endregion
+    }
+}

@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Dapper;
+using DistribucionUtilidades.Models;
+using DistribucionUtilidades.Models.DTO;
+using DistribucionUtilidades.Models.Q;
+using DistribucionUtilidades.Models.VM;
+
+namespace DistribucionUtilidades.BLL
+{
+    public static class SocioAdmBLL
+    {
+        #region Gestion de usuarios
+        public static IList<UsuarioDTO> GetUsuarios()
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Query<UsuarioDTO>(@"select u.id_usuario, u.iniciales, p.nombre, case u.id_rol when 2 then 'Finanzas' else 'RRHH' end as rol
+                from usuario_rol u left join personal p on p.iniciales = u.iniciales order by u.iniciales").ToList();
+        }
+
+        public static IList<BasicS> GetPersonasLike(string q)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Query<BasicS>(@"select iniciales as id, iniciales || ' - ' || nombre as descripcion from personal
+                where iniciales ilike @q or nombre ilike @q order by nombre limit 20", new { q = "%" + q + "%" }).ToList();
+        }
+
+        public static int VerificarRol(string iniciales)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.ExecuteScalar<int>("select count(*) from usuario_rol where iniciales = @iniciales", new { iniciales });
+        }
+
+        public static bool InsertAsignacionRol(QGestionUsuarios q)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Execute("insert into usuario_rol (iniciales, id_rol) values (upper(@IdUsuario), @IdRol)", q) == 1;
+        }
+
+        public static int EliminarRegistro(int idUsuario)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Execute("delete from usuario_rol where id_usuario = @idUsuario", new { idUsuario });
+        }
+        #endregion
+
+        #region Validacion de importes y calculos iniciales
+        public static ValidacionImportesVM GetTotalImportes(int idProceso) => throw new NotImplementedException();
+        public static List<SocioImporteDTO> GetImportesSociosYExSocios(int idProceso) => throw new NotImplementedException();
+        public static bool AprobacionImportes(int idProceso, string usuario) => throw new NotImplementedException();
+        public static bool RechazarImportes(string notaRevision, int idProceso, string usuario) => throw new NotImplementedException();
+        public static List<SocioImporteBaseDTO> GetCalculosIniciales(int idProceso) => throw new NotImplementedException();
+        public static bool RechazarCalculosIniciales(string notaRevision, int idProceso, string usuario) => throw new NotImplementedException();
+        public static bool AprobacionCalculosIniciales(int idProceso, string usuario) => throw new NotImplementedException();
+        #endregion
+
+        #region Iteraciones y ajustes
+        public static List<SocioDistribucionIteracionDTO> GetImportesIteracion(int idIteracion) => throw new NotImplementedException();
+        public static bool RechazarImportesIteracion(string notaRevision, int idIteracion, string usuario) => throw new NotImplementedException();
+        public static bool AprobacionImportesIteracion(int idIteracion, string usuario, bool enDolares) => throw new NotImplementedException();
+        public static bool AprobacionAjustesEjercicio(int idProceso, string usuario) => throw new NotImplementedException();
+        public static bool RechazarAjustesEjercicio(string notaRevision, int idProceso, string usuario) => throw new NotImplementedException();
+        #endregion
+    }
+}

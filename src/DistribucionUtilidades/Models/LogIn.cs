@@ -1,0 +1,7 @@
+namespace DistribucionUtilidades.Models
+{
+    public class LogIn
+    {
+        public string Password { get; set; }
+    }
+}
