@@ -32,12 +32,55 @@ namespace DistribucionUtilidades.BLL
         #endregion
 
         #region Pagos adeudados y consulta de pagos
-        public static List<PagoAdeudadoDTO> GetPagosAdeudados(bool enPesos) => throw new NotImplementedException();
-        public static bool UpdatePagosAdeudados(List<PagoAdeudadoDTO> socios, bool enPesos, string usuario) => throw new NotImplementedException();
-        public static List<InfoCuentaSocioDTO> CheckInfoCuentasSocios(List<PagoAdeudadoDTO> socios) => throw new NotImplementedException();
-        public static InfoCuentaTordevikDTO GetInfoCuentaTordevik(int tipoBanco) => throw new NotImplementedException();
-        public static void GuardarFechaPago(DateTime fechaPago, List<PagoAdeudadoDTO> socios) => throw new NotImplementedException();
-        public static List<ConsultaPagoDTO> GetPagosSociosByProceso(int idProceso) => throw new NotImplementedException();
+        private const string NombresMeses = "(array['Enero','Febrero','Marzo','Abril','Mayo','Junio','Julio','Agosto','Septiembre','Octubre','Noviembre','Diciembre'])";
+
+        public static List<PagoAdeudadoDTO> GetPagosAdeudados(bool enPesos)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Query<PagoAdeudadoDTO>(@"select s.id_importe_pago_socios, s.id_persona, p.nombre as socio, i.nro_iteracion, i.mes, i.anio, coalesce(s.importe_final, 0) as importe
+                from iteracion_socio s join iteracion i on i.id_iteracion = s.id_iteracion left join personal p on p.iniciales = s.id_persona
+                where not s.pagado and i.id_estado_iteracion >= 20 and i.es_distribucion_en_pesos = @enPesos
+                order by i.id_iteracion, s.socio_egreso, p.nombre", new { enPesos }).ToList();
+        }
+
+        public static bool UpdatePagosAdeudados(List<PagoAdeudadoDTO> socios, bool enPesos, string usuario)
+        {
+            using var cn = GeneralBLL.Conexion();
+            int n = cn.Execute(@"update iteracion_socio s set pagado = true, fecha_pago = coalesce(s.fecha_pago, current_date)
+                from iteracion i where i.id_iteracion = s.id_iteracion and i.es_distribucion_en_pesos = @enPesos
+                and not s.pagado and s.id_importe_pago_socios = any(@ids)", new { enPesos, ids = socios.Select(x => x.IdImportePagoSocios).ToArray() });
+            return n > 0 && n == socios.Count;
+        }
+
+        public static List<InfoCuentaSocioDTO> CheckInfoCuentasSocios(List<PagoAdeudadoDTO> socios)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Query<InfoCuentaSocioDTO>(@"select left(p.nombre, 16) as nombre_apellido, coalesce(c.cuil, p.cuil, 0) as cuil, coalesce(c.id_tipo_cuenta = 1, false) as tipo_de_cuenta,
+                c.cbu, coalesce(s.importe_final, 0) as importe
+                from iteracion_socio s join info_cuenta_socio c on c.id_usuario = s.id_persona left join personal p on p.iniciales = s.id_persona
+                where s.id_importe_pago_socios = any(@ids) order by s.id_importe_pago_socios", new { ids = socios.Select(x => x.IdImportePagoSocios).ToArray() }).ToList();
+        }
+
+        public static InfoCuentaTordevikDTO GetInfoCuentaTordevik(int tipoBanco)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.QueryFirstOrDefault<InfoCuentaTordevikDTO>("select nro_convenio, cuit, tipo_cuenta, nro_cuenta, codigo_concepto from info_cuenta_tordevik order by id_info_cuenta_tordevik desc limit 1");
+        }
+
+        public static void GuardarFechaPago(DateTime fechaPago, List<PagoAdeudadoDTO> socios)
+        {
+            using var cn = GeneralBLL.Conexion();
+            cn.Execute("update iteracion_socio set fecha_pago = @fechaPago where id_importe_pago_socios = any(@ids)", new { fechaPago = fechaPago.Date, ids = socios.Select(x => x.IdImportePagoSocios).ToArray() });
+        }
+
+        public static List<ConsultaPagoDTO> GetPagosSociosByProceso(int idProceso)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Query<ConsultaPagoDTO>(@"select i.id_iteracion, " + NombresMeses + @"[i.mes] as mes, to_char(coalesce(i.fecha_pago, s.fecha_pago), 'DD/MM/YYYY') as fecha_pago,
+                i.es_distribucion_en_pesos as pago_en_pesos, s.id_persona, p.nombre as socio, coalesce(s.importe_final, 0) as importe
+                from iteracion_socio s join iteracion i on i.id_iteracion = s.id_iteracion left join personal p on p.iniciales = s.id_persona
+                where i.id_proceso = @idProceso and s.pagado order by i.id_iteracion, s.socio_egreso, p.nombre", new { idProceso }).ToList();
+        }
         #endregion
 
         #region Impuestos reales
@@ -54,10 +97,43 @@ namespace DistribucionUtilidades.BLL
         #endregion
 
         #region Recibos
-        public static IList<InfoGeneralDescargaReciboDTO> GetDistribucionesPagadas(string usuario) => throw new NotImplementedException();
-        public static InfoReciboSocioDTO GetInfoReciboSocio(string idPersona, int idIteracion, bool enPesos) => throw new NotImplementedException();
-        public static IList<InfoReciboSocioDTO> GetInfoByIteracion(int idIteracion) => throw new NotImplementedException();
-        public static bool FirmarRecibo(string usuario, int idImportePagoSocios) => throw new NotImplementedException();
+        private const string SelectRecibo = @"select s.id_persona, p.nombre as socio, pr.ejercicio_desde, i.mes, i.anio, coalesce(s.fecha_pago, i.fecha_pago) as fecha_pago,
+                i.es_distribucion_en_pesos as pago_en_pesos, case when @enPesos then s.importe_pesos else s.importe_dolares end as importe_bruto,
+                case when @enPesos then s.gastos_viajes_pesos else 0 end as gastos_viajes,
+                case when @enPesos then s.retenciones_pesos else s.retenciones_dolares end as retenciones, coalesce(s.importe_final, 0) as importe_neto,
+                'Recibo_' || s.id_persona || '.pdf' as nombre_pdf
+                from iteracion_socio s join iteracion i on i.id_iteracion = s.id_iteracion join proceso pr on pr.id_proceso = i.id_proceso
+                left join personal p on p.iniciales = s.id_persona
+                where s.pagado and s.id_iteracion = @idIteracion";
+
+        public static IList<InfoGeneralDescargaReciboDTO> GetDistribucionesPagadas(string usuario)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Query<InfoGeneralDescargaReciboDTO>(@"select s.id_importe_pago_socios, s.id_persona, s.id_iteracion, i.nro_iteracion, i.mes, i.anio,
+                i.es_distribucion_en_pesos as pago_en_pesos, coalesce(s.importe_final, 0) as importe_neto, s.firmado
+                from iteracion_socio s join iteracion i on i.id_iteracion = s.id_iteracion
+                where s.id_persona = @usuario and s.pagado order by i.id_iteracion desc", new { usuario }).ToList();
+        }
+
+        public static InfoReciboSocioDTO GetInfoReciboSocio(string idPersona, int idIteracion, bool enPesos)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.QueryFirstOrDefault<InfoReciboSocioDTO>(SelectRecibo + " and s.id_persona = @idPersona", new { idPersona, idIteracion, enPesos });
+        }
+
+        public static IList<InfoReciboSocioDTO> GetInfoByIteracion(int idIteracion)
+        {
+            using var cn = GeneralBLL.Conexion();
+            bool enPesos = cn.ExecuteScalar<bool>("select coalesce(es_distribucion_en_pesos, true) from iteracion where id_iteracion = @idIteracion", new { idIteracion });
+            return cn.Query<InfoReciboSocioDTO>(SelectRecibo + " order by s.socio_egreso, p.nombre", new { idIteracion, enPesos }).ToList();
+        }
+
+        public static bool FirmarRecibo(string usuario, int idImportePagoSocios)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Execute(@"update iteracion_socio set firmado = true, fecha_firma = now()
+                where id_importe_pago_socios = @idImportePagoSocios and id_persona = @usuario and pagado", new { usuario, idImportePagoSocios }) == 1;
+        }
         #endregion
 
         #region Plan de pagos y reportes
