@@ -578,7 +578,7 @@ namespace DistribucionUtilidades.Controllers
                                 tw.Write(archivoTXT);
                                 tw.Flush();
                                 tw.Close();
-                                TempData[gId] = mStream.GetBuffer();
+                                TempData[gId] = mStream.ToArray();
                             }
                             BLL.IndependienteBLL.GuardarFechaPago(FechaPago, Socios);
                             return Json(new { result = true, value = gId });
