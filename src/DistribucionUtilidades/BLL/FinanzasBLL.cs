@@ -58,10 +58,50 @@ namespace DistribucionUtilidades.BLL
         #endregion
 
         #region Ajustes del ejercicio
-        public static List<AjusteEjercicioDTO> GetAjustesSocios(int idProceso) => throw new NotImplementedException();
-        public static bool InsertAjustesEjercicio(CargaAjustesEjercicioVM data, int idProceso, string usuario) => throw new NotImplementedException();
-        public static bool UpdateAjustesEjercicio(CargaAjustesEjercicioVM data, int idProceso, string usuario) => throw new NotImplementedException();
-        public static bool RechazarImpuestosReales(string notaRevision, int idProceso, string usuario) => throw new NotImplementedException();
+        public static List<AjusteEjercicioDTO> GetAjustesSocios(int idProceso)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Query<AjusteEjercicioDTO>(@"select s.id_proceso as id_ajuste, s.id_persona, coalesce(s.ajuste, 0) as ajuste, s.observaciones,
+                (select nota from nota_revision where id_proceso = @idProceso and etapa = 'AJUSTES' order by id_nota_revision desc limit 1) as nota_revision
+                from socio_proceso s where s.id_proceso = @idProceso order by s.socio_egreso, s.id_persona", new { idProceso }).ToList();
+        }
+
+        private static bool GuardarAjustesEjercicio(CargaAjustesEjercicioVM data, int idProceso)
+        {
+            var socios = data.AjustesSocios.Concat(data.AjustesExSocios).ToList();
+            if (socios.Count == 0)
+            {
+                return false;
+            }
+            using var cn = GeneralBLL.Conexion();
+            using var tx = cn.BeginTransaction();
+            cn.Execute("update socio_proceso set ajuste = @Ajuste, observaciones = @Observaciones where id_proceso = @idProceso and id_persona = @IdPersona",
+                socios.Select(s => new { s.Ajuste, s.Observaciones, idProceso, s.IdPersona }), tx);
+            cn.Execute("update proceso set id_estado_proceso = 13 where id_proceso = @idProceso", new { idProceso }, tx);
+            tx.Commit();
+            return true;
+        }
+
+        public static bool InsertAjustesEjercicio(CargaAjustesEjercicioVM data, int idProceso, string usuario)
+        {
+            return GuardarAjustesEjercicio(data, idProceso);
+        }
+
+        public static bool UpdateAjustesEjercicio(CargaAjustesEjercicioVM data, int idProceso, string usuario)
+        {
+            return GuardarAjustesEjercicio(data, idProceso);
+        }
+
+        public static bool RechazarImpuestosReales(string notaRevision, int idProceso, string usuario)
+        {
+            using var cn = GeneralBLL.Conexion();
+            using var tx = cn.BeginTransaction();
+            cn.Execute("update proceso set cierre_impuestos_reales = false where id_proceso = @idProceso", new { idProceso }, tx);
+            cn.Execute("insert into nota_revision (id_proceso, etapa, nota, usuario) values (@idProceso, 'IMPUESTOS_REALES', @notaRevision, @usuario)",
+                new { idProceso, notaRevision, usuario }, tx);
+            tx.Commit();
+            return true;
+        }
         #endregion
     }
 }

@@ -59,8 +59,23 @@ namespace DistribucionUtilidades.BLL
         public static List<SocioDistribucionIteracionDTO> GetImportesIteracion(int idIteracion) => throw new NotImplementedException();
         public static bool RechazarImportesIteracion(string notaRevision, int idIteracion, string usuario) => throw new NotImplementedException();
         public static bool AprobacionImportesIteracion(int idIteracion, string usuario, bool enDolares) => throw new NotImplementedException();
-        public static bool AprobacionAjustesEjercicio(int idProceso, string usuario) => throw new NotImplementedException();
-        public static bool RechazarAjustesEjercicio(string notaRevision, int idProceso, string usuario) => throw new NotImplementedException();
+
+        public static bool AprobacionAjustesEjercicio(int idProceso, string usuario)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Execute("update proceso set id_estado_proceso = 15 where id_proceso = @idProceso", new { idProceso }) == 1;
+        }
+
+        public static bool RechazarAjustesEjercicio(string notaRevision, int idProceso, string usuario)
+        {
+            using var cn = GeneralBLL.Conexion();
+            using var tx = cn.BeginTransaction();
+            cn.Execute("update proceso set id_estado_proceso = 14 where id_proceso = @idProceso", new { idProceso }, tx);
+            cn.Execute("insert into nota_revision (id_proceso, etapa, nota, usuario) values (@idProceso, 'AJUSTES', @notaRevision, @usuario)",
+                new { idProceso, notaRevision, usuario }, tx);
+            tx.Commit();
+            return true;
+        }
         #endregion
     }
 }
