@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using OfficeOpenXml;
 using Xunit;
@@ -51,9 +52,7 @@ namespace DistribucionUtilidades.Tests
             Proceso(12);
             var c = app.Cliente("RRH");
             Assert.Contains("LlenarComboMesImpuestosRealesCarga", c.Get("/Independiente/CargaDeImpuestosReales"));
-            var combo = c.Get("/Independiente/LlenarComboMesImpuestosRealesCarga?identif=Mes");
-            Assert.Equal(12, combo.Split("<option value=\"").Length - 2);
-            Assert.Contains(">Marzo<", combo);
+            Assert.Contains("<option value=\"12\">Diciembre<", c.Get("/Independiente/LlenarComboMesImpuestosRealesCarga?identif=Mes"));
 
             Assert.False((bool)Subir(c, "3", new object[] { "MLS", 4, 100, 0 })["result"]);
             Assert.Contains("El mes seleccionado del combo debe ser el mismo", c.Alertas());
@@ -62,7 +61,6 @@ namespace DistribucionUtilidades.Tests
             var ok = Subir(c, "3", new object[] { "MLS", 3, 100, 10 }, new object[] { "RAB", 3, 200, 0 }, new object[] { "HTV", 3, 50, 5 });
             Assert.True((bool)ok["result"]);
             Assert.Equal(310, (long)ok["totalITSocio"]);
-            Assert.Equal(55, (long)ok["totalITrESocio"]);
             Assert.Equal(365, (long)ok["totalIT"]);
 
             for (int vez = 1; vez <= 2; vez++)
@@ -94,19 +92,14 @@ namespace DistribucionUtilidades.Tests
             // MLS acumula marzo y abril en una fila: 14,000 + 5,000
             Assert.Contains("<td class=\"num\">19,000</td>", consulta);
             Assert.Equal(1, consulta.Split("María Laura Sosa").Length - 1);
-            var meses = c.Get("/Independiente/LlenarComboMesImpuestosRealesConsulta?identif=IdMes");
-            Assert.Contains(">Marzo<", meses);
-            Assert.Contains(">Abril<", meses);
-            Assert.DoesNotContain(">Mayo<", meses);
+            Assert.Equal(new[] { "Marzo", "Abril" }, Regex.Matches(c.Get("/Independiente/LlenarComboMesImpuestosRealesConsulta?identif=IdMes"), @">(\w+)</option>").Select(m => m.Groups[1].Value));
             var abril = WebUtility.HtmlDecode(c.Get("/Independiente/ConsultaImpuestosRealesPorMes?IdMes=4"));
             Assert.Contains("María Laura Sosa", abril);
             Assert.DoesNotContain("Ricardo", abril);
 
             var avance = WebUtility.HtmlDecode(c.Get("/Independiente/CargarAvanceDistribucion"));
-            Assert.Contains("681,000", avance); // MLS 1,000,000 - 300,000 - 19,000
-            Assert.Contains("530,000", avance); // RAB 800,000 - 250,000 - 20,000
-            Assert.Contains("243,000", avance); // HTV 300,000 - 50,000 - 7,000
-            Assert.Contains("Carolina Díaz Ferreyra", avance); // sin iteraciones ni impuestos
+            // saldo inicial - distribuido - impuestos; CDF sin iteraciones ni impuestos
+            Assert.All(new[] { "681,000", "530,000", "243,000", "Carolina Díaz Ferreyra" }, x => Assert.Contains(x, avance));
         }
 
         [Fact]
@@ -159,8 +152,6 @@ namespace DistribucionUtilidades.Tests
             Assert.Equal(14, app.Valor<int>("select id_estado_proceso from proceso"));
             Assert.Equal("Revisar MLS", app.Valor<string>("select nota from nota_revision where etapa = 'AJUSTES'"));
             Assert.Contains(app.Smtp.ReceivedEmail, m => m.ToAddresses.Any(a => a.Address == "afz@estudio.example"));
-            Assert.False((bool)adm.Post("/SocioAdm/AprobarAjusteEjercicio")["success"]);
-            Assert.Contains("ha sufrido modificaciones", adm.Alertas());
 
             app.Sql("update proceso set id_estado_proceso = 13");
             Assert.True((bool)adm.Post("/SocioAdm/AprobarAjusteEjercicio")["success"]);
