@@ -52,9 +52,59 @@ namespace DistribucionUtilidades.BLL
         #endregion
 
         #region Validacion de la distribucion
-        public static List<SocioDistribucionIteracionDTO> GetDistribucionFinalIteracion(int idIteracion) => throw new NotImplementedException();
-        public static bool RechazarGastosRetenciones(string notaRevision, int idIteracion, string usuario, bool rechazoGastos, bool rechazoRetenciones) => throw new NotImplementedException();
-        public static bool AprobacionDistribucion(List<SocioDistribucionIteracionDTO> lista, int idIteracion, string usuario, bool enPesos) => throw new NotImplementedException();
+        public static List<SocioDistribucionIteracionDTO> GetDistribucionFinalIteracion(int idIteracion)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Query<SocioDistribucionIteracionDTO>(@"select s.id_persona, s.id_persona as persona_id, p.nombre as socio, s.socio_egreso, s.porcentaje,
+                s.importe_pesos, s.importe_dolares, s.gastos_viajes_pesos, s.retenciones_pesos, s.retenciones_dolares, coalesce(s.importe_final, 0) as importe_final
+                from iteracion_socio s left join personal p on p.iniciales = s.id_persona
+                where s.id_iteracion = @idIteracion order by s.socio_egreso, p.nombre", new { idIteracion }).ToList();
+        }
+
+        public static bool RechazarGastosRetenciones(string notaRevision, int idIteracion, string usuario, bool rechazoGastos, bool rechazoRetenciones)
+        {
+            if (!rechazoGastos && !rechazoRetenciones)
+            {
+                return false;
+            }
+            var idEstado = rechazoGastos && rechazoRetenciones ? Enums.EstadoIteracion.GastosYRetencionesRechazadas
+                : rechazoGastos ? Enums.EstadoIteracion.GastosRechazados : Enums.EstadoIteracion.RetencionesRechazadas;
+            var etapas = new List<string>();
+            if (rechazoGastos)
+            {
+                etapas.Add("GASTOS");
+            }
+            if (rechazoRetenciones)
+            {
+                etapas.Add("RETENCIONES");
+            }
+            using var cn = GeneralBLL.Conexion();
+            using var tx = cn.BeginTransaction();
+            foreach (var etapa in etapas)
+            {
+                cn.Execute(@"insert into nota_revision (id_proceso, id_iteracion, etapa, nota, usuario)
+                    select id_proceso, id_iteracion, @etapa, @notaRevision, @usuario from iteracion where id_iteracion = @idIteracion",
+                    new { etapa, notaRevision, usuario, idIteracion }, tx);
+            }
+            cn.Execute("update iteracion set id_estado_iteracion = @idEstado where id_iteracion = @idIteracion", new { idEstado = (int)idEstado, idIteracion }, tx);
+            tx.Commit();
+            return true;
+        }
+
+        public static bool AprobacionDistribucion(List<SocioDistribucionIteracionDTO> lista, int idIteracion, string usuario, bool enPesos)
+        {
+            using var cn = GeneralBLL.Conexion();
+            using var tx = cn.BeginTransaction();
+            foreach (var item in lista)
+            {
+                cn.Execute("update iteracion_socio set importe_final = @ImporteFinal where id_iteracion = @idIteracion and id_persona = @PersonaId",
+                    new { item.ImporteFinal, idIteracion, PersonaId = item.PersonaId ?? item.IdPersona }, tx);
+            }
+            cn.Execute("update iteracion set id_estado_iteracion = @idEstado where id_iteracion = @idIteracion",
+                new { idEstado = (int)Enums.EstadoIteracion.DistribuciónAprobada, idIteracion }, tx);
+            tx.Commit();
+            return true;
+        }
         #endregion
 
         #region Ajustes del ejercicio
