@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
-using DistribucionUtilidades.BLL;
 using Newtonsoft.Json.Linq;
 using OfficeOpenXml;
 using Xunit;
@@ -138,7 +137,7 @@ namespace DistribucionUtilidades.Tests
             Assert.Equal(360000, app.Valor<long>("select importe_final from iteracion_socio where id_persona = 'HTV'"));
             Assert.Contains(app.Smtp.ReceivedEmail, m => m.ToAddresses.Any(a => a.Address == "rrh@estudio.example"));
             var contaduria = app.Smtp.ReceivedEmail.Single(m => m.Subject == "Gastos de Viajes");
-            Assert.Contains(GeneralBLL.Desencriptar("2ksLhtDLjr3yi2N0iMtUL9t89tci6fex89MG/il7J6M="), contaduria.ToAddresses[0].Address);
+            Assert.Equal("contaduria@estudio.example", contaduria.ToAddresses[0].Address); // EMAIL_CONTADURIA descifrado
             Assert.Contains("MLS - $ 30,000", contaduria.MessageParts[0].BodyData);
         }
 
