@@ -27,13 +27,86 @@ namespace DistribucionUtilidades.BLL
         #endregion
 
         #region Calculos iniciales
-        public static List<DatosMecanusDTO> GetDatosMecanus(int ejercicio) => throw new NotImplementedException();
-        public static List<SocioImporteDTO> GetCalculosIniciales(int idProceso) => throw new NotImplementedException();
-        public static string GetNotaRevisionCalculosIniciales(int idProceso) => throw new NotImplementedException();
-        public static List<SocioImporteDTO> GetValoresInicialesCargados(int idProceso) => throw new NotImplementedException();
-        public static bool RechazarBonosRetiros(string notaRevision, int idProceso, string usuario) => throw new NotImplementedException();
-        public static bool GuardarValoresIniciales(QValoresIniciales data, string usuario, int idEstado, int idProceso) => throw new NotImplementedException();
-        public static bool GuardarValoresInicialesModificados(QValoresIniciales data, string usuario, int idEstado, int idProceso) => throw new NotImplementedException();
+        private class SocioProcesoCifradoDTO : SocioImporteDTO
+        {
+            public string ImporteCifrado { get; set; }
+        }
+
+        // socios del proceso con el importe descifrado; en el calculo inicial, sin impuestos/retenciones y con el ajuste del proceso anterior
+        private static List<SocioImporteDTO> GetSociosProceso(int idProceso, bool calculoInicial)
+        {
+            using var cn = GeneralBLL.Conexion();
+            List<SocioProcesoCifradoDTO> lista = cn.Query<SocioProcesoCifradoDTO>(@"select s.id_persona as persona_id, p.nombre as socio, s.socio_egreso, s.importe as importe_cifrado,
+                s.porcentaje, s.bono, s.retiro, s.saldo_inicial,
+                case when @calculoInicial then 0 else s.impuestos end as impuestos, case when @calculoInicial then 0 else s.retenciones end as retenciones,
+                case when @calculoInicial then coalesce((select a.ajuste from socio_proceso a where a.id_persona = s.id_persona
+                    and a.id_proceso = (select max(x.id_proceso) from proceso x where x.id_proceso < s.id_proceso)), 0) else s.ajuste_ejercicio_anterior end as ajuste_ejercicio_anterior
+                from socio_proceso s left join personal p on p.iniciales = s.id_persona where s.id_proceso = @idProceso order by s.socio_egreso, p.nombre", new { idProceso, calculoInicial }).ToList();
+            foreach (SocioProcesoCifradoDTO s in lista)
+            {
+                s.Importe = long.Parse(GeneralBLL.Desencriptar(s.ImporteCifrado));
+                s.ImpuestosM = s.Impuestos;
+                s.RetencionesM = s.Retenciones;
+            }
+            return lista.ToList<SocioImporteDTO>();
+        }
+
+        public static List<DatosMecanusDTO> GetDatosMecanus(int ejercicio)
+        {
+            using var cn = GeneralBLL.Conexion("Mecanus");
+            return cn.Query<DatosMecanusDTO>(@"select cuenta, saldo from saldo_cuenta where ejercicio = @ejercicio and cuenta in ('IMPUESTOS', 'RETENCIONES')
+                order by case cuenta when 'IMPUESTOS' then 1 else 2 end", new { ejercicio }).ToList();
+        }
+
+        public static List<SocioImporteDTO> GetCalculosIniciales(int idProceso)
+        {
+            return GetSociosProceso(idProceso, true);
+        }
+
+        public static string GetNotaRevisionCalculosIniciales(int idProceso)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.QueryFirstOrDefault<string>("select nota from nota_revision where id_proceso = @idProceso and etapa = 'CALCULOS_INICIALES' order by id_nota_revision desc limit 1", new { idProceso });
+        }
+
+        public static List<SocioImporteDTO> GetValoresInicialesCargados(int idProceso)
+        {
+            return GetSociosProceso(idProceso, false);
+        }
+
+        public static bool RechazarBonosRetiros(string notaRevision, int idProceso, string usuario)
+        {
+            using var cn = GeneralBLL.Conexion();
+            using var tx = cn.BeginTransaction();
+            cn.Execute("insert into nota_revision (id_proceso, etapa, nota, usuario) values (@idProceso, 'BONOS_RETIROS', @notaRevision, @usuario)", new { idProceso, notaRevision, usuario }, tx);
+            cn.Execute("update proceso set id_estado_proceso = 7 where id_proceso = @idProceso", new { idProceso }, tx);
+            tx.Commit();
+            return true;
+        }
+
+        public static bool GuardarValoresIniciales(QValoresIniciales data, string usuario, int idEstado, int idProceso)
+        {
+            using var cn = GeneralBLL.Conexion();
+            using var tx = cn.BeginTransaction();
+            foreach (SocioImporteDTO s in data.Socios.Concat(data.ExSocios))
+            {
+                if (cn.Execute(@"update socio_proceso set impuestos = @ImpuestosM, retenciones = @RetencionesM, ajuste_ejercicio_anterior = @AjusteEjercicioAnterior,
+                    saldo_inicial = coalesce(@SaldoInicialModif, @SaldoInicial), saldo_inicial_modif = @SaldoInicialModif
+                    where id_proceso = @idProceso and id_persona = @PersonaId",
+                    new { s.ImpuestosM, s.RetencionesM, s.AjusteEjercicioAnterior, s.SaldoInicialModif, s.SaldoInicial, idProceso, s.PersonaId }, tx) != 1)
+                {
+                    return false;
+                }
+            }
+            cn.Execute("update proceso set id_estado_proceso = @idEstado where id_proceso = @idProceso", new { idEstado, idProceso }, tx);
+            tx.Commit();
+            return true;
+        }
+
+        public static bool GuardarValoresInicialesModificados(QValoresIniciales data, string usuario, int idEstado, int idProceso)
+        {
+            return GuardarValoresIniciales(data, usuario, idEstado, idProceso);
+        }
         #endregion
 
         #region Impuestos estimados e iteraciones

@@ -10,12 +10,61 @@ namespace DistribucionUtilidades.BLL
     public static class RrhhBLL
     {
         #region Auditores, bonos y retiros
-        public static DataTable GetImporteSociosExSocios(int idProceso) => throw new NotImplementedException();
-        public static bool CambiarEstadoProceso(int idProceso, string usuario) => throw new NotImplementedException();
-        public static string GetNotaRevision(int idProceso) => throw new NotImplementedException();
-        public static List<SocioImporteDTO> GetIdSociosYExSocios(int idProceso) => throw new NotImplementedException();
-        public static bool GuardarBonosYRetiros(List<SocioImporteDTO> socios, string usuario, int idProceso) => throw new NotImplementedException();
-        public static bool UpdateBonosYRetiros(List<SocioImporteDTO> socios, string usuario, int idProceso) => throw new NotImplementedException();
+        public static DataTable GetImporteSociosExSocios(int idProceso)
+        {
+            using var cn = GeneralBLL.Conexion();
+            using var dr = cn.ExecuteReader(@"select s.id_persona as ""PersonaId"", p.nombre as ""Socio"",
+                case when s.socio_egreso then 'Ex socio' else 'Socio' end as ""Tipo"", s.importe as ""Importe""
+                from socio_proceso s left join personal p on p.iniciales = s.id_persona where s.id_proceso = @idProceso order by s.socio_egreso, p.nombre", new { idProceso });
+            DataTable dt = new DataTable();
+            dt.Load(dr);
+            foreach (DataColumn col in dt.Columns)
+            {
+                col.ReadOnly = false;
+            }
+            return dt;
+        }
+
+        public static bool CambiarEstadoProceso(int idProceso, string usuario)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Execute("update proceso set id_estado_proceso = 5 where id_proceso = @idProceso", new { idProceso }) == 1;
+        }
+
+        public static string GetNotaRevision(int idProceso)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.QueryFirstOrDefault<string>("select nota from nota_revision where id_proceso = @idProceso and etapa = 'BONOS_RETIROS' order by id_nota_revision desc limit 1", new { idProceso });
+        }
+
+        public static List<SocioImporteDTO> GetIdSociosYExSocios(int idProceso)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Query<SocioImporteDTO>(@"select s.id_persona as persona_id, p.nombre as socio, s.socio_egreso
+                from socio_proceso s left join personal p on p.iniciales = s.id_persona where s.id_proceso = @idProceso order by s.socio_egreso, p.nombre", new { idProceso }).ToList();
+        }
+
+        public static bool GuardarBonosYRetiros(List<SocioImporteDTO> socios, string usuario, int idProceso)
+        {
+            using var cn = GeneralBLL.Conexion();
+            using var tx = cn.BeginTransaction();
+            foreach (SocioImporteDTO s in socios)
+            {
+                if (cn.Execute("update socio_proceso set bono = @Bono, retiro = @Retiro where id_proceso = @idProceso and id_persona = @PersonaId",
+                    new { s.Bono, s.Retiro, idProceso, s.PersonaId }, tx) != 1)
+                {
+                    return false;
+                }
+            }
+            cn.Execute("update proceso set id_estado_proceso = 6 where id_proceso = @idProceso", new { idProceso }, tx);
+            tx.Commit();
+            return true;
+        }
+
+        public static bool UpdateBonosYRetiros(List<SocioImporteDTO> socios, string usuario, int idProceso)
+        {
+            return GuardarBonosYRetiros(socios, usuario, idProceso);
+        }
         #endregion
 
         #region Gastos de viajes y retenciones

@@ -50,9 +50,26 @@ namespace DistribucionUtilidades.BLL
         public static List<SocioImporteDTO> GetImportesSociosYExSocios(int idProceso) => throw new NotImplementedException();
         public static bool AprobacionImportes(int idProceso, string usuario) => throw new NotImplementedException();
         public static bool RechazarImportes(string notaRevision, int idProceso, string usuario) => throw new NotImplementedException();
-        public static List<SocioImporteBaseDTO> GetCalculosIniciales(int idProceso) => throw new NotImplementedException();
-        public static bool RechazarCalculosIniciales(string notaRevision, int idProceso, string usuario) => throw new NotImplementedException();
-        public static bool AprobacionCalculosIniciales(int idProceso, string usuario) => throw new NotImplementedException();
+        public static List<SocioImporteBaseDTO> GetCalculosIniciales(int idProceso)
+        {
+            return FinanzasBLL.GetValoresInicialesCargados(idProceso).ToList<SocioImporteBaseDTO>();
+        }
+
+        public static bool RechazarCalculosIniciales(string notaRevision, int idProceso, string usuario)
+        {
+            using var cn = GeneralBLL.Conexion();
+            using var tx = cn.BeginTransaction();
+            cn.Execute("insert into nota_revision (id_proceso, etapa, nota, usuario) values (@idProceso, 'CALCULOS_INICIALES', @notaRevision, @usuario)", new { idProceso, notaRevision, usuario }, tx);
+            cn.Execute("update proceso set id_estado_proceso = 9 where id_proceso = @idProceso", new { idProceso }, tx);
+            tx.Commit();
+            return true;
+        }
+
+        public static bool AprobacionCalculosIniciales(int idProceso, string usuario)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Execute("update proceso set id_estado_proceso = 10 where id_proceso = @idProceso", new { idProceso }) == 1;
+        }
         #endregion
 
         #region Iteraciones y ajustes
