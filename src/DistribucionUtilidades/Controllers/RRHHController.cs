@@ -1114,7 +1114,7 @@ namespace DistribucionUtilidades.Controllers
                     txt.Write(encabezado + "\r\n" + body + endLine);
                     txt.Flush();
                     txt.Close();
-                    TempData[id] = stream.GetBuffer();
+                    TempData[id] = stream.ToArray();
                 }
                 return Json(new { success = true, id = id });
             }
