@@ -37,18 +37,101 @@ namespace DistribucionUtilidades.BLL
         #endregion
 
         #region Impuestos estimados e iteraciones
-        public static DateCombo GetMesUltimaIteracionProceso(int idProceso) => throw new NotImplementedException();
-        public static List<SocioImpuestosDTO> GetImpuestosEstimados(int idProceso) => throw new NotImplementedException();
-        public static List<SocioDistribucionIteracionDTO> GetIteracionProcesoActual(int idProceso) => throw new NotImplementedException();
-        public static List<SocioDistribucionIteracionDTO> GetIteracionProcesoAnterior(int idProceso) => throw new NotImplementedException();
-        public static bool GuardarImpuestosEstimados(CargaImpuestosEstimadosVM cvm, int idProceso, string usuario) => throw new NotImplementedException();
+        public static DateCombo GetMesUltimaIteracionProceso(int idProceso)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.QueryFirstOrDefault<DateCombo>("select mes, anio from iteracion where id_proceso = @idProceso order by id_iteracion desc limit 1", new { idProceso });
+        }
+
+        public static List<SocioImpuestosDTO> GetImpuestosEstimados(int idProceso) => IndependienteBLL.GetBorradorImpuestosEstimados(idProceso);
+
+        public static List<SocioDistribucionIteracionDTO> GetIteracionProcesoActual(int idProceso)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Query<SocioDistribucionIteracionDTO>(@"select id_persona, importe_pesos from iteracion_socio
+                where id_iteracion = (select max(id_iteracion) from iteracion where id_proceso = @idProceso)", new { idProceso }).ToList();
+        }
+
+        public static List<SocioDistribucionIteracionDTO> GetIteracionProcesoAnterior(int idProceso)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Query<SocioDistribucionIteracionDTO>(@"select s.id_persona, s.importe_pesos from iteracion_socio s join iteracion i on i.id_iteracion = s.id_iteracion
+                where i.id_proceso = @idProceso and i.id_iteracion < (select max(id_iteracion) from iteracion where id_proceso = @idProceso)", new { idProceso }).ToList();
+        }
+
+        public static bool GuardarImpuestosEstimados(CargaImpuestosEstimadosVM cvm, int idProceso, string usuario)
+        {
+            var socios = cvm.Socios.Concat(cvm.ExSocios).ToList();
+            DateCombo ultima = GetMesUltimaIteracionProceso(idProceso);
+            // el año del mes elegido dentro de la ventana de meses que ofrece LlenarComboMes
+            DateTime desde = ultima == null ? DateTime.Now.AddMonths(-1) : new DateTime(ultima.Anio.Value, ultima.Mes.Value, 1);
+            int? anio = Enumerable.Range(0, 7).Select(i => desde.AddMonths(i)).Where(d => d.Month == cvm.Mes).Select(d => (int?)d.Year).FirstOrDefault();
+            if (anio == null || socios.Count == 0)
+            {
+                return false;
+            }
+            using var cn = GeneralBLL.Conexion();
+            using var tx = cn.BeginTransaction();
+            IndependienteBLL.GuardarImportesImpuestos(cn, tx, socios, idProceso);
+            cn.Execute("update proceso set id_estado_proceso = @estado where id_proceso = @idProceso", new { estado = ConstantHelpers.ESTADO_PROCESO.IMPUESTOS_ESTIMADOS, idProceso }, tx);
+            int idIteracion = cn.ExecuteScalar<int>(@"insert into iteracion (id_proceso, nro_iteracion, mes, anio, id_estado_iteracion, usuario)
+                values (@idProceso, (select coalesce(max(nro_iteracion), 0) + 1 from iteracion where id_proceso = @idProceso), @mes, @anio, @estado, @usuario) returning id_iteracion",
+                new { idProceso, mes = cvm.Mes, anio, estado = ConstantHelpers.ESTADO_ITERACION.ALTA, usuario }, tx);
+            cn.Execute(@"insert into iteracion_socio (id_iteracion, id_persona, socio_egreso, porcentaje)
+                select @idIteracion, id_persona, socio_egreso, @DistribucionParcial from socio_proceso where id_proceso = @idProceso and id_persona = @IdPersona",
+                socios.Select(x => new { idIteracion, x.DistribucionParcial, idProceso, x.IdPersona }), tx);
+            tx.Commit();
+            return true;
+        }
+
         public static IList<AvanceDistribucionDTO> GetAvanceDistribucion(int idProceso) => GeneralBLL.ObtenerAvanceDistribucion(idProceso);
-        public static decimal GetTipoCambioActual() => throw new NotImplementedException();
-        public static List<SocioDistribucionIteracionDTO> GetPorcentajesSocios(int idIteracion) => throw new NotImplementedException();
-        public static CargaDeValorDistribucionIteracionVM GetDistribucionIteracion(int idIteracion) => throw new NotImplementedException();
-        public static List<SocioDistribucionIteracionDTO> GetDistribucionIteracionBySocios(int idDistribucionIteracion) => throw new NotImplementedException();
-        public static bool GuardarDistribucionIteracionAlta(CargaDeValorDistribucionIteracionVM vm, int idProceso, int idIteracion, string usuario) => throw new NotImplementedException();
-        public static bool GuardarDistribucionIteracionEdicion(CargaDeValorDistribucionIteracionVM vm, int idProceso, int idIteracion, string usuario) => throw new NotImplementedException();
+
+        public static decimal GetTipoCambioActual()
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.ExecuteScalar<decimal>("select coalesce((select tipo_de_cambio from iteracion where tipo_de_cambio is not null order by id_iteracion desc limit 1), 0)");
+        }
+
+        public static List<SocioDistribucionIteracionDTO> GetPorcentajesSocios(int idIteracion) => GetDistribucionIteracionBySocios(idIteracion);
+
+        public static CargaDeValorDistribucionIteracionVM GetDistribucionIteracion(int idIteracion)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.QueryFirstOrDefault<CargaDeValorDistribucionIteracionVM>(@"select i.id_iteracion as id_distribucion_iteracion, coalesce(i.tipo_de_cambio, 0) as tipo_cambio,
+                coalesce(i.es_distribucion_en_pesos, true) as tipo_distribucion_pesos, coalesce(i.importe_bruto, 0) as importe_distribucion_socios_pesos,
+                (select n.nota from nota_revision n where n.id_iteracion = i.id_iteracion and n.etapa = 'IMPORTES_ITERACION' order by n.id_nota_revision desc limit 1) as nota_revision
+                from iteracion i where i.id_iteracion = @idIteracion", new { idIteracion });
+        }
+
+        public static List<SocioDistribucionIteracionDTO> GetDistribucionIteracionBySocios(int idDistribucionIteracion)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Query<SocioDistribucionIteracionDTO>(@"select s.id_persona, s.id_persona as persona_id, p.nombre as socio, s.socio_egreso, s.porcentaje, s.importe_pesos, s.importe_dolares
+                from iteracion_socio s left join personal p on p.iniciales = s.id_persona where s.id_iteracion = @idDistribucionIteracion order by s.socio_egreso, p.nombre",
+                new { idDistribucionIteracion }).ToList();
+        }
+
+        public static bool GuardarDistribucionIteracionAlta(CargaDeValorDistribucionIteracionVM vm, int idProceso, int idIteracion, string usuario) => GuardarDistribucionIteracion(vm, idIteracion);
+
+        public static bool GuardarDistribucionIteracionEdicion(CargaDeValorDistribucionIteracionVM vm, int idProceso, int idIteracion, string usuario) => GuardarDistribucionIteracion(vm, idIteracion);
+
+        // importe bruto de la iteración repartido por el porcentaje parcial de cada socio; iteración -> 2
+        private static bool GuardarDistribucionIteracion(CargaDeValorDistribucionIteracionVM vm, int idIteracion)
+        {
+            if (vm.ImporteDistribucionSociosPesos <= 0 || (!vm.TipoDistribucionPesos && vm.TipoCambio <= 0))
+            {
+                return false;
+            }
+            var p = new { bruto = vm.ImporteDistribucionSociosPesos, tc = vm.TipoCambio, pesos = vm.TipoDistribucionPesos, idIteracion, estado = (int)Enums.EstadoIteracion.ImporteIteraciónPendienteDeAprobación };
+            using var cn = GeneralBLL.Conexion();
+            using var tx = cn.BeginTransaction();
+            cn.Execute(@"update iteracion set importe_bruto = @bruto, tipo_de_cambio = @tc, es_distribucion_en_pesos = @pesos, id_estado_iteracion = @estado
+                where id_iteracion = @idIteracion", p, tx);
+            cn.Execute(@"update iteracion_socio set importe_pesos = round(@bruto * porcentaje),
+                importe_dolares = case when @pesos then 0 else round(round(@bruto * porcentaje) / @tc) end where id_iteracion = @idIteracion", p, tx);
+            tx.Commit();
+            return true;
+        }
         #endregion
 
         #region Validacion de la distribucion

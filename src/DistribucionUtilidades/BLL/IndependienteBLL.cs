@@ -11,8 +11,36 @@ namespace DistribucionUtilidades.BLL
     public static class IndependienteBLL
     {
         #region Borrador de impuestos estimados
-        public static List<SocioImpuestosDTO> GetBorradorImpuestosEstimados(int idProceso) => throw new NotImplementedException();
-        public static bool GuardarBorradorImpuestosEstimados(List<SocioImpuestosDTO> socios, int idProceso, string usuario) => throw new NotImplementedException();
+        public static List<SocioImpuestosDTO> GetBorradorImpuestosEstimados(int idProceso)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Query<SocioImpuestosDTO>(@"select s.id_persona, p.nombre as socio, s.socio_egreso, s.saldo_inicial, s.importe_ganancias,
+                s.importe_saldo_ddjj_ganancias, s.importe_bienes_personales, s.importe_saldo_ddjj_bienes, s.importe_impuesto_cedular, s.importe_saldo_ddjj_cedular,
+                s.importe_ganancias + s.importe_saldo_ddjj_ganancias + s.importe_bienes_personales + s.importe_saldo_ddjj_bienes + s.importe_impuesto_cedular + s.importe_saldo_ddjj_cedular as total
+                from socio_proceso s left join personal p on p.iniciales = s.id_persona where s.id_proceso = @idProceso order by s.socio_egreso, p.nombre", new { idProceso }).ToList();
+        }
+
+        public static bool GuardarBorradorImpuestosEstimados(List<SocioImpuestosDTO> socios, int idProceso, string usuario)
+        {
+            using var cn = GeneralBLL.Conexion();
+            using var tx = cn.BeginTransaction();
+            GuardarImportesImpuestos(cn, tx, socios, idProceso);
+            tx.Commit();
+            return true;
+        }
+
+        // importe_* de cada socio del proceso (borrador de impuestos estimados)
+        internal static void GuardarImportesImpuestos(Npgsql.NpgsqlConnection cn, Npgsql.NpgsqlTransaction tx, List<SocioImpuestosDTO> socios, int idProceso)
+        {
+            cn.Execute(@"update socio_proceso set importe_ganancias = @ImporteGanancias, importe_saldo_ddjj_ganancias = @ImporteSaldoDDJJGanancias,
+                importe_bienes_personales = @ImporteBienesPersonales, importe_saldo_ddjj_bienes = @ImporteSaldoDDJJBienes,
+                importe_impuesto_cedular = @ImporteImpuestoCedular, importe_saldo_ddjj_cedular = @ImporteSaldoDDJJCedular
+                where id_proceso = @IdProceso and id_persona = @IdPersona", socios.Select(s => new
+            {
+                s.ImporteGanancias, s.ImporteSaldoDDJJGanancias, s.ImporteBienesPersonales, s.ImporteSaldoDDJJBienes,
+                s.ImporteImpuestoCedular, s.ImporteSaldoDDJJCedular, IdProceso = idProceso, s.IdPersona
+            }), tx);
+        }
         #endregion
 
         #region Informacion de cuentas

@@ -56,9 +56,30 @@ namespace DistribucionUtilidades.BLL
         #endregion
 
         #region Iteraciones y ajustes
-        public static List<SocioDistribucionIteracionDTO> GetImportesIteracion(int idIteracion) => throw new NotImplementedException();
-        public static bool RechazarImportesIteracion(string notaRevision, int idIteracion, string usuario) => throw new NotImplementedException();
-        public static bool AprobacionImportesIteracion(int idIteracion, string usuario, bool enDolares) => throw new NotImplementedException();
+        public static List<SocioDistribucionIteracionDTO> GetImportesIteracion(int idIteracion) => FinanzasBLL.GetDistribucionIteracionBySocios(idIteracion);
+
+        public static bool RechazarImportesIteracion(string notaRevision, int idIteracion, string usuario)
+        {
+            if (string.IsNullOrWhiteSpace(notaRevision))
+            {
+                return false;
+            }
+            using var cn = GeneralBLL.Conexion();
+            using var tx = cn.BeginTransaction();
+            cn.Execute("update iteracion set id_estado_iteracion = @estado where id_iteracion = @idIteracion", new { estado = ConstantHelpers.ESTADO_ITERACION.RECHAZADA, idIteracion }, tx);
+            cn.Execute(@"insert into nota_revision (id_proceso, id_iteracion, etapa, nota, usuario)
+                select id_proceso, id_iteracion, 'IMPORTES_ITERACION', @notaRevision, @usuario from iteracion where id_iteracion = @idIteracion", new { notaRevision, usuario, idIteracion }, tx);
+            tx.Commit();
+            return true;
+        }
+
+        public static bool AprobacionImportesIteracion(int idIteracion, string usuario, bool enDolares)
+        {
+            int estado = enDolares ? (int)Enums.EstadoIteracion.ImporteDólaresIteraciónAprobado : (int)Enums.EstadoIteracion.ImportePesosIteraciónAprobado;
+            using var cn = GeneralBLL.Conexion();
+            return cn.Execute("update iteracion set id_estado_iteracion = @estado where id_iteracion = @idIteracion", new { estado, idIteracion }) == 1;
+        }
+
         public static bool AprobacionAjustesEjercicio(int idProceso, string usuario) => throw new NotImplementedException();
         public static bool RechazarAjustesEjercicio(string notaRevision, int idProceso, string usuario) => throw new NotImplementedException();
         #endregion
