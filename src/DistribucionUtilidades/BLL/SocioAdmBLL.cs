@@ -46,10 +46,34 @@ namespace DistribucionUtilidades.BLL
         #endregion
 
         #region Validacion de importes y calculos iniciales
-        public static ValidacionImportesVM GetTotalImportes(int idProceso) => throw new NotImplementedException();
-        public static List<SocioImporteDTO> GetImportesSociosYExSocios(int idProceso) => throw new NotImplementedException();
-        public static bool AprobacionImportes(int idProceso, string usuario) => throw new NotImplementedException();
-        public static bool RechazarImportes(string notaRevision, int idProceso, string usuario) => throw new NotImplementedException();
+        public static ValidacionImportesVM GetTotalImportes(int idProceso)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.QueryFirstOrDefault<ValidacionImportesVM>("select total_socios, total_ex_socios from proceso where id_proceso = @idProceso", new { idProceso });
+        }
+
+        public static List<SocioImporteDTO> GetImportesSociosYExSocios(int idProceso)
+        {
+            return FinanzasBLL.GetImportesSocios(idProceso);
+        }
+
+        public static bool AprobacionImportes(int idProceso, string usuario)
+        {
+            using var cn = GeneralBLL.Conexion();
+            return cn.Execute("update proceso set id_estado_proceso = @estado where id_proceso = @idProceso",
+                new { estado = (int)Enums.EstadoProceso.ImportesAprobados, idProceso }) == 1;
+        }
+
+        public static bool RechazarImportes(string notaRevision, int idProceso, string usuario)
+        {
+            using var cn = GeneralBLL.Conexion();
+            using var tx = cn.BeginTransaction();
+            cn.Execute("insert into nota_revision (id_proceso, etapa, nota, usuario) values (@idProceso, 'IMPORTES', @notaRevision, @usuario)", new { idProceso, notaRevision, usuario }, tx);
+            cn.Execute("update proceso set id_estado_proceso = @estado where id_proceso = @idProceso", new { estado = ConstantHelpers.ESTADO_PROCESO.RECHAZO_SOCIOS, idProceso }, tx);
+            tx.Commit();
+            return true;
+        }
+
         public static List<SocioImporteBaseDTO> GetCalculosIniciales(int idProceso) => throw new NotImplementedException();
         public static bool RechazarCalculosIniciales(string notaRevision, int idProceso, string usuario) => throw new NotImplementedException();
         public static bool AprobacionCalculosIniciales(int idProceso, string usuario) => throw new NotImplementedException();
