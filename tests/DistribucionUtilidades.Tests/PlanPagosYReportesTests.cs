@@ -125,6 +125,9 @@ namespace DistribucionUtilidades.Tests
             var combo = WebUtility.HtmlDecode(c.Get("/Independiente/CargarComboReporteParaInformacionContable?identif=idIteracion"));
             Assert.Contains("<option value=\"1\">Marzo 2025 - iteración 1</option>", combo);
             Assert.Contains("<option value=\"2\">Junio 2025 - iteración 2</option>", combo);
+            // también con la distribución terminada (proceso en ajustes)
+            app.Sql("update proceso set id_estado_proceso = 12");
+            Assert.Contains("iteración 2</option>", WebUtility.HtmlDecode(app.Cliente("AFZ").Get("/Independiente/CargarComboReporteParaInformacionContable?identif=idIteracion")));
             var tabla = Regex.Replace(WebUtility.HtmlDecode(c.Get("/Independiente/TablaReporteParaInformacionContable?idIteracion=1")), "\\s+", " ");
             Assert.Contains("Ricardo Alberto Benítez</td> <td>Auditoría</td> <td class=\"num\">$ 400,000</td> <td class=\"num\">$ 5,000</td> <td class=\"num\">$ 0</td> <td class=\"num\">$ 395,000", tabla);
             Assert.Contains("Total</th> <th class=\"num\">$ 1,200,000</th> <th class=\"num\">$ 15,000</th> <th class=\"num\">$ 20,000</th> <th class=\"num\">$ 1,165,000", tabla);

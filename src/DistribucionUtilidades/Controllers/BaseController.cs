@@ -188,7 +188,7 @@ namespace DistribucionUtilidades.Controllers
                 s.Proceso = GeneralBLL.GetUltimoProcesoActivo();
                 if (s.Proceso != null)
                 {
-                    if (s.Proceso.IdEstadoProceso == 11)
+                    if (s.Proceso.IdEstadoProceso >= 11)
                     {
                         s.Iteraciones = GeneralBLL.GetIdIteraciones(s.Proceso.IdProceso.Value);
 
