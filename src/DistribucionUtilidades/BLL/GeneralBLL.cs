@@ -93,7 +93,8 @@ namespace DistribucionUtilidades.BLL
         {
             using var cn = Conexion();
             return cn.Query<AvanceDistribucionDTO>(@"select coalesce(i.importe_bruto, 0) as total_socios_iteraciones,
-                (select coalesce(sum(saldo_inicial), 0) from socio_proceso where id_proceso = @idProceso) as total_socios_ejercicio
+                (select coalesce(sum(saldo_inicial - importe_ganancias - importe_saldo_ddjj_ganancias - importe_bienes_personales
+                    - importe_saldo_ddjj_bienes - importe_impuesto_cedular - importe_saldo_ddjj_cedular), 0) from socio_proceso where id_proceso = @idProceso) as total_socios_ejercicio
                 from iteracion i where i.id_proceso = @idProceso order by i.id_iteracion", new { idProceso }).ToList();
         }
 
