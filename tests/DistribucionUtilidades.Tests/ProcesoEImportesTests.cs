@@ -78,6 +78,7 @@ namespace DistribucionUtilidades.Tests
         {
             var fz = app.Cliente("AFZ");
             Proceso(15, 2024, ("MLS", 10, false), ("HTV", 5, true));
+            app.Sql("insert into proceso (tipo_proceso, ejercicio_desde, id_estado_proceso) values (0, 2025, 11)"); // el Real sigue al Provisorio del mismo ejercicio
             Proceso(1, null);
             var vista = WebUtility.HtmlDecode(fz.Get("/Finanzas/CargaDeImportes"));
             Assert.Contains("María Laura Sosa", vista);

@@ -74,7 +74,7 @@ namespace DistribucionUtilidades.BLL
         public static int GetFechaUltimoEjercicio()
         {
             using var cn = GeneralBLL.Conexion();
-            return cn.ExecuteScalar<int>("select coalesce(max(ejercicio_desde), 0) from proceso where id_proceso < (select max(id_proceso) from proceso)");
+            return cn.ExecuteScalar<int>("select coalesce(max(ejercicio_desde), 0) from proceso where tipo_proceso = 1 and id_proceso < (select max(id_proceso) from proceso)");
         }
 
         public static IList<BasicS> GetSociosYExSocios(string q)
