@@ -55,7 +55,6 @@ namespace DistribucionUtilidades.Tests
             var pesos = WebUtility.HtmlDecode(c.Get("/Independiente/DistribucionPesos"));
             Assert.Equal(8, pesos.Split("<tr data-item").Length - 1);
             Assert.Contains("$ 210,000", pesos);
-            app.Sql("update iteracion set id_estado_iteracion = 19 where id_iteracion = 2"); // en dólares no se abren los documentos de pago: se paga desde aquí
             var dolares = WebUtility.HtmlDecode(c.Get("/Independiente/DistribucionDolares"));
             Assert.Contains("RAB - Ricardo Alberto Benítez", dolares);
             Assert.Equal(1, dolares.Split("<tr data-item").Length - 1);

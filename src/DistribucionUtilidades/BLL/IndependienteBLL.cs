@@ -147,7 +147,7 @@ namespace DistribucionUtilidades.BLL
             using var cn = GeneralBLL.Conexion();
             return cn.Query<PagoAdeudadoDTO>(@"select s.id_importe_pago_socios, s.id_persona, p.nombre as socio, i.nro_iteracion, i.mes, i.anio, coalesce(s.importe_final, 0) as importe
                 from iteracion_socio s join iteracion i on i.id_iteracion = s.id_iteracion left join personal p on p.iniciales = s.id_persona
-                where not s.pagado and i.id_estado_iteracion >= (case when @enPesos then 20 else 18 end) and i.es_distribucion_en_pesos = @enPesos
+                where not s.pagado and i.id_estado_iteracion >= 20 and i.es_distribucion_en_pesos = @enPesos
                 order by i.id_iteracion, s.socio_egreso, p.nombre", new { enPesos }).ToList();
         }
 
