@@ -126,7 +126,9 @@ namespace DistribucionUtilidades.Tests
             int id = Sembrar(18, cbuRab: null);
             var rh = app.Cliente("RRH");
             Assert.Contains("no poseen la información bancaria completa", System.Net.WebUtility.HtmlDecode(rh.Get("/RRHH/CargaGeneracionDocsPagos")));
-            app.Sql("update info_cuenta_socio set cbu = '2222' where id_usuario = 'RAB'");
+            app.Sql("update iteracion set es_distribucion_en_pesos = false"); // en dólares no hay archivo del banco: no pide CBU
+            Assert.Contains("value=\"RAB\"", rh.Get("/RRHH/CargaGeneracionDocsPagos"));
+            app.Sql("update iteracion set es_distribucion_en_pesos = true; update info_cuenta_socio set cbu = '2222' where id_usuario = 'RAB'");
             Assert.Contains("value=\"RAB\"", rh.Get("/RRHH/CargaGeneracionDocsPagos"));
             // más de 1 KB de archivo (seis socios): sin bytes nulos al final
             app.Sql(@"insert into iteracion_socio (id_iteracion, id_persona, socio_egreso, importe_final) select @id, x, false, 1000 from unnest(@p) x;

@@ -924,7 +924,7 @@ namespace DistribucionUtilidades.Controllers
                                             };
                     if (sociosConDatos.Count() == socios.Count)
                     {
-                        if(sociosConDatos.Where(x=>x.Cbu != null).Count() == socios.Count && vm.EsPagoEnPesos)
+                        if(sociosConDatos.Where(x=>x.Cbu != null).Count() == socios.Count || !vm.EsPagoEnPesos)
                         {
                             vm.MesIteracion = new DateTime(2021, iteracion.Mes.Value, 1).ToString("MMMM", new CultureInfo("es-ES"));
                             vm.MontoDistribucion = iteracion.ImporteBruto.Value;
