@@ -154,26 +154,14 @@ namespace DistribucionUtilidades.BLL
             return GetSociosProceso(idProceso, true);
         }
 
-        public static string GetNotaRevisionCalculosIniciales(int idProceso)
-        {
-            using var cn = GeneralBLL.Conexion();
-            return cn.QueryFirstOrDefault<string>("select nota from nota_revision where id_proceso = @idProceso and etapa = 'CALCULOS_INICIALES' order by id_nota_revision desc limit 1", new { idProceso });
-        }
+        public static string GetNotaRevisionCalculosIniciales(int idProceso) => GeneralBLL.GetNotaRevision(idProceso, "CALCULOS_INICIALES");
 
         public static List<SocioImporteDTO> GetValoresInicialesCargados(int idProceso)
         {
             return GetSociosProceso(idProceso, false);
         }
 
-        public static bool RechazarBonosRetiros(string notaRevision, int idProceso, string usuario)
-        {
-            using var cn = GeneralBLL.Conexion();
-            using var tx = cn.BeginTransaction();
-            cn.Execute("insert into nota_revision (id_proceso, etapa, nota, usuario) values (@idProceso, 'BONOS_RETIROS', @notaRevision, @usuario)", new { idProceso, notaRevision, usuario }, tx);
-            cn.Execute("update proceso set id_estado_proceso = 7 where id_proceso = @idProceso", new { idProceso }, tx);
-            tx.Commit();
-            return true;
-        }
+        public static bool RechazarBonosRetiros(string notaRevision, int idProceso, string usuario) => GeneralBLL.RechazarProceso(idProceso, (int)enumEstadoProceso.INFO_AUDITORIA_OBSERVADA, "BONOS_RETIROS", notaRevision, usuario);
 
         public static bool GuardarValoresIniciales(QValoresIniciales data, string usuario, int idEstado, int idProceso)
         {

@@ -98,6 +98,29 @@ namespace DistribucionUtilidades.BLL
                 from iteracion i where i.id_proceso = @idProceso order by i.id_iteracion", new { idProceso }).ToList();
         }
 
+        public static bool CambiarEstadoProceso(int idProceso, int idEstado)
+        {
+            using var cn = Conexion();
+            return cn.Execute("update proceso set id_estado_proceso = @idEstado where id_proceso = @idProceso", new { idEstado, idProceso }) == 1;
+        }
+
+        // Rechazo: la nota de revisión de la etapa y el nuevo estado del proceso, en una transacción.
+        public static bool RechazarProceso(int idProceso, int idEstado, string etapa, string nota, string usuario)
+        {
+            using var cn = Conexion();
+            using var tx = cn.BeginTransaction();
+            cn.Execute("insert into nota_revision (id_proceso, etapa, nota, usuario) values (@idProceso, @etapa, @nota, @usuario)", new { idProceso, etapa, nota, usuario }, tx);
+            cn.Execute("update proceso set id_estado_proceso = @idEstado where id_proceso = @idProceso", new { idEstado, idProceso }, tx);
+            tx.Commit();
+            return true;
+        }
+
+        public static string GetNotaRevision(int idProceso, string etapa)
+        {
+            using var cn = Conexion();
+            return cn.QueryFirstOrDefault<string>("select nota from nota_revision where id_proceso = @idProceso and etapa = @etapa order by id_nota_revision desc limit 1", new { idProceso, etapa });
+        }
+
         public static List<SocioInfoDTO> GetIdSociosYExSocios(int idProceso)
         {
             using var cn = Conexion();

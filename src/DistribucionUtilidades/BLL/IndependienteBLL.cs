@@ -228,12 +228,7 @@ namespace DistribucionUtilidades.BLL
             return Enumerable.Range(1, 12).Select(m => new Basic { Id = m, Descripcion = NombreMes(m) }).ToList();
         }
 
-        public static string GetNotaRevisionImpuestos(int idProceso)
-        {
-            using var cn = GeneralBLL.Conexion();
-            return cn.QueryFirstOrDefault<string>(@"select nota from nota_revision where id_proceso = @idProceso and etapa = 'IMPUESTOS_REALES'
-                order by id_nota_revision desc limit 1", new { idProceso });
-        }
+        public static string GetNotaRevisionImpuestos(int idProceso) => GeneralBLL.GetNotaRevision(idProceso, "IMPUESTOS_REALES");
 
         public static List<ImpuestosRealesSocioDTO> GetIdSociosYExSociosImpuestosReales(int idProceso)
         {

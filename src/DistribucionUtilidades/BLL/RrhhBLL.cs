@@ -26,17 +26,9 @@ namespace DistribucionUtilidades.BLL
             return dt;
         }
 
-        public static bool CambiarEstadoProceso(int idProceso, string usuario)
-        {
-            using var cn = GeneralBLL.Conexion();
-            return cn.Execute("update proceso set id_estado_proceso = 5 where id_proceso = @idProceso", new { idProceso }) == 1;
-        }
+        public static bool CambiarEstadoProceso(int idProceso, string usuario) => GeneralBLL.CambiarEstadoProceso(idProceso, (int)enumEstadoProceso.INGRESO_DE_BONOS_Y_RETIROS);
 
-        public static string GetNotaRevision(int idProceso)
-        {
-            using var cn = GeneralBLL.Conexion();
-            return cn.QueryFirstOrDefault<string>("select nota from nota_revision where id_proceso = @idProceso and etapa = 'BONOS_RETIROS' order by id_nota_revision desc limit 1", new { idProceso });
-        }
+        public static string GetNotaRevision(int idProceso) => GeneralBLL.GetNotaRevision(idProceso, "BONOS_RETIROS");
 
         public static List<SocioImporteDTO> GetIdSociosYExSocios(int idProceso)
         {

@@ -57,43 +57,18 @@ namespace DistribucionUtilidades.BLL
             return FinanzasBLL.GetImportesSocios(idProceso);
         }
 
-        public static bool AprobacionImportes(int idProceso, string usuario)
-        {
-            using var cn = GeneralBLL.Conexion();
-            return cn.Execute("update proceso set id_estado_proceso = @estado where id_proceso = @idProceso",
-                new { estado = (int)Enums.EstadoProceso.ImportesAprobados, idProceso }) == 1;
-        }
+        public static bool AprobacionImportes(int idProceso, string usuario) => GeneralBLL.CambiarEstadoProceso(idProceso, (int)Enums.EstadoProceso.ImportesAprobados);
 
-        public static bool RechazarImportes(string notaRevision, int idProceso, string usuario)
-        {
-            using var cn = GeneralBLL.Conexion();
-            using var tx = cn.BeginTransaction();
-            cn.Execute("insert into nota_revision (id_proceso, etapa, nota, usuario) values (@idProceso, 'IMPORTES', @notaRevision, @usuario)", new { idProceso, notaRevision, usuario }, tx);
-            cn.Execute("update proceso set id_estado_proceso = @estado where id_proceso = @idProceso", new { estado = ConstantHelpers.ESTADO_PROCESO.RECHAZO_SOCIOS, idProceso }, tx);
-            tx.Commit();
-            return true;
-        }
+        public static bool RechazarImportes(string notaRevision, int idProceso, string usuario) => GeneralBLL.RechazarProceso(idProceso, ConstantHelpers.ESTADO_PROCESO.RECHAZO_SOCIOS, "IMPORTES", notaRevision, usuario);
 
         public static List<SocioImporteBaseDTO> GetCalculosIniciales(int idProceso)
         {
             return FinanzasBLL.GetValoresInicialesCargados(idProceso).ToList<SocioImporteBaseDTO>();
         }
 
-        public static bool RechazarCalculosIniciales(string notaRevision, int idProceso, string usuario)
-        {
-            using var cn = GeneralBLL.Conexion();
-            using var tx = cn.BeginTransaction();
-            cn.Execute("insert into nota_revision (id_proceso, etapa, nota, usuario) values (@idProceso, 'CALCULOS_INICIALES', @notaRevision, @usuario)", new { idProceso, notaRevision, usuario }, tx);
-            cn.Execute("update proceso set id_estado_proceso = 9 where id_proceso = @idProceso", new { idProceso }, tx);
-            tx.Commit();
-            return true;
-        }
+        public static bool RechazarCalculosIniciales(string notaRevision, int idProceso, string usuario) => GeneralBLL.RechazarProceso(idProceso, ConstantHelpers.ESTADO_PROCESO.RECHAZO_VALOR_INICIAL, "CALCULOS_INICIALES", notaRevision, usuario);
 
-        public static bool AprobacionCalculosIniciales(int idProceso, string usuario)
-        {
-            using var cn = GeneralBLL.Conexion();
-            return cn.Execute("update proceso set id_estado_proceso = 10 where id_proceso = @idProceso", new { idProceso }) == 1;
-        }
+        public static bool AprobacionCalculosIniciales(int idProceso, string usuario) => GeneralBLL.CambiarEstadoProceso(idProceso, ConstantHelpers.ESTADO_PROCESO.CBR_CALCULOS_INICIALES_CARGADOS);
         #endregion
 
         #region Iteraciones y ajustes
@@ -121,22 +96,9 @@ namespace DistribucionUtilidades.BLL
             return cn.Execute("update iteracion set id_estado_iteracion = @estado where id_iteracion = @idIteracion", new { estado, idIteracion }) == 1;
         }
 
-        public static bool AprobacionAjustesEjercicio(int idProceso, string usuario)
-        {
-            using var cn = GeneralBLL.Conexion();
-            return cn.Execute("update proceso set id_estado_proceso = 15 where id_proceso = @idProceso", new { idProceso }) == 1;
-        }
+        public static bool AprobacionAjustesEjercicio(int idProceso, string usuario) => GeneralBLL.CambiarEstadoProceso(idProceso, (int)Enums.EstadoProceso.AjustesAprobados);
 
-        public static bool RechazarAjustesEjercicio(string notaRevision, int idProceso, string usuario)
-        {
-            using var cn = GeneralBLL.Conexion();
-            using var tx = cn.BeginTransaction();
-            cn.Execute("update proceso set id_estado_proceso = 14 where id_proceso = @idProceso", new { idProceso }, tx);
-            cn.Execute("insert into nota_revision (id_proceso, etapa, nota, usuario) values (@idProceso, 'AJUSTES', @notaRevision, @usuario)",
-                new { idProceso, notaRevision, usuario }, tx);
-            tx.Commit();
-            return true;
-        }
+        public static bool RechazarAjustesEjercicio(string notaRevision, int idProceso, string usuario) => GeneralBLL.RechazarProceso(idProceso, ConstantHelpers.ESTADO_PROCESO.RECHAZO_AJUSTES, "AJUSTES", notaRevision, usuario);
         #endregion
     }
 }
