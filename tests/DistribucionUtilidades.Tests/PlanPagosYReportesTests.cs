@@ -136,6 +136,14 @@ namespace DistribucionUtilidades.Tests
             var filas = Enumerable.Range(2, hoja.Dimension.End.Row - 1).Select(f => hoja.Cells[f, 1].Text + "|" + hoja.Cells[f, 3].Text + "|" + hoja.Cells[f, 6].Text).ToArray();
             Assert.Equal(new[] { "María Laura Sosa|$ 600,000|$ 590,000", "Ricardo Alberto Benítez|$ 400,000|$ 395,000", "Total Socios|$ 1,000,000|$ 985,000",
                 "Héctor Tomás Vidal|$ 200,000|$ 180,000", "Total ExSocios|$ 200,000|$ 180,000", "Total|$ 1,200,000|$ 1,165,000" }, filas);
+
+            // iteración en dólares (como la guarda Finanzas): todo en pesos al tipo de cambio de la iteración
+            app.Sql("update iteracion_socio set retenciones_pesos = 0, importe_final = importe_dolares - retenciones_dolares where id_iteracion = 2");
+            tabla = Regex.Replace(WebUtility.HtmlDecode(c.Get("/Independiente/TablaReporteParaInformacionContable?idIteracion=2")), "\\s+", " ");
+            Assert.Contains("Héctor Tomás Vidal</td> <td>Auditoría</td> <td class=\"num\">$ 100,000</td> <td class=\"num\">$ 0</td> <td class=\"num\">$ 10,000</td> <td class=\"num\">$ 90,000", tabla);
+            Assert.Contains("Total</th> <th class=\"num\">$ 600,000</th> <th class=\"num\">$ 0</th> <th class=\"num\">$ 10,000</th> <th class=\"num\">$ 590,000", tabla);
+            hoja = Hoja(Descargar(c, "/Independiente/GenerarExcelTablaReporteParaInformacionContable?idIteracion=2"));
+            Assert.Equal("María Laura Sosa|$ 300,000|$ 300,000", hoja.Cells[2, 1].Text + "|" + hoja.Cells[2, 3].Text + "|" + hoja.Cells[2, 6].Text);
         }
     }
 }

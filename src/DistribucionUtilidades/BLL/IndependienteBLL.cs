@@ -387,9 +387,10 @@ namespace DistribucionUtilidades.BLL
         {
             using var cn = GeneralBLL.Conexion();
             return cn.Query<InformacionContableDTO>(@"select p.nombre as socio, p.departamento, s.socio_egreso as ex_socio, s.importe_pesos as distribucion_bruta,
-                s.gastos_viajes_pesos as gastos_de_viaje, s.retenciones_pesos as retenciones,
-                coalesce(s.importe_final, s.importe_pesos - s.gastos_viajes_pesos - s.retenciones_pesos) as distribucion_neta
-                from iteracion_socio s left join personal p on p.iniciales = s.id_persona where s.id_iteracion = @idIteracion order by s.socio_egreso, p.nombre", new { idIteracion }).ToList();
+                s.gastos_viajes_pesos as gastos_de_viaje, case when i.es_distribucion_en_pesos is false then round(s.retenciones_dolares * i.tipo_de_cambio)::bigint else s.retenciones_pesos end as retenciones,
+                case when i.es_distribucion_en_pesos is false then round(coalesce(s.importe_final, s.importe_dolares - s.retenciones_dolares) * i.tipo_de_cambio)::bigint
+                     else coalesce(s.importe_final, s.importe_pesos - s.gastos_viajes_pesos - s.retenciones_pesos) end as distribucion_neta
+                from iteracion_socio s join iteracion i on i.id_iteracion = s.id_iteracion left join personal p on p.iniciales = s.id_persona where s.id_iteracion = @idIteracion order by s.socio_egreso, p.nombre", new { idIteracion }).ToList();
         }
         #endregion
     }
