@@ -11,6 +11,7 @@ using Dapper;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using netDumbster.smtp;
 using Newtonsoft.Json.Linq;
 using Npgsql;
@@ -62,6 +63,9 @@ namespace DistribucionUtilidades.Tests
             cliente.GetAsync("/").GetAwaiter().GetResult();
             return cliente;
         }
+
+        // Changes a setting of the user's running program.
+        public void Configurar(string iniciales, string clave, string valor) => porUsuario[iniciales].Services.GetRequiredService<IConfiguration>()[clave] = valor;
 
         public int Sql(string sql, object param = null)
         {

@@ -114,6 +114,9 @@ namespace DistribucionUtilidades.Tests
         public void CalculosInicialesModificadosVanAlSocioAdministrador()
         {
             Sembrar(6);
+            // el ajuste viene del último proceso Real aunque en medio haya un Provisorio sin socios
+            app.Sql(@"insert into proceso (id_proceso, tipo_proceso, ejercicio_desde, id_estado_proceso) values (0, 1, 2022, 15);
+                update socio_proceso set id_proceso = 0 where id_proceso = 1; update proceso set tipo_proceso = 0 where id_proceso = 1");
             var fin = app.Cliente("AFZ");
             var campos = Campos(fin.Get("/Finanzas/ValidacionCalculosIniciales"), ("ExSocios[0].SaldoInicialModif", "450000"));
             Assert.Contains(("Socios[0].ImpuestosM", "900000"), campos);

@@ -74,9 +74,9 @@ namespace DistribucionUtilidades.Tests
             bool Fecha(DateTime f) => (bool)rh.Post("/RRHH/GuardarFechaPago", ("fecha", f.ToString("yyyy-MM-dd")))["success"];
             string Mail(string a) => app.Smtp.ReceivedEmail.Single(m => m.ToAddresses.Single().Address.StartsWith(a)).MessageParts[0].BodyData;
             Assert.Contains("name=\"fecha\"", rh.Get("/RRHH/CargaFechaPago"));
-            Assert.False(Fecha(DateTime.Today));
+            Assert.False(Fecha(DateTime.Today.AddDays(-1)));
             Assert.Contains("no debe ser menor al mes", rh.Alertas());
-            var fecha = DateTime.Today.AddDays(10);
+            var fecha = DateTime.Today;
             Assert.True(Fecha(fecha));
             Assert.Equal(16, Estado(id));
             Assert.Equal(fecha, app.Valor<DateTime>("select fecha_pago from iteracion"));
@@ -92,6 +92,21 @@ namespace DistribucionUtilidades.Tests
             app.Smtp.ClearReceivedEmail();
             Assert.True(Fecha(fecha));
             Assert.Contains("U$D 15<", Mail("h@x.example"));
+
+            // sin mails de pagos la fecha se guarda igual
+            app.Sql("update iteracion set id_estado_iteracion = 15");
+            app.Smtp.ClearReceivedEmail();
+            app.Configurar("RRH", "AppSettings:SENDMAIL_PAGOS", "false");
+            try
+            {
+                Assert.True(Fecha(fecha.AddDays(1)));
+            }
+            finally
+            {
+                app.Configurar("RRH", "AppSettings:SENDMAIL_PAGOS", "true");
+            }
+            Assert.Equal(16, Estado(id));
+            Assert.Equal(0, app.Smtp.ReceivedEmailCount);
         }
 
         [Fact]

@@ -98,6 +98,8 @@ namespace DistribucionUtilidades.Tests
             var vista = rrhh.Get("/RRHH/CargaDeRetenciones");
             Assert.Contains("value=\"140000\"", vista); // (500.000 - 100.000) x 0,35
             Assert.DoesNotContain("MLS", vista);
+            app.Sql("update iteracion_socio set importe_pesos = 80000 where id_persona = 'HTV'");
+            Assert.Contains("name=\"ExSocios[0].Retenciones\" value=\"0\"", rrhh.Get("/RRHH/CargaDeRetenciones")); // bajo el mínimo no imponible
             Assert.True((bool)rrhh.Post("/RRHH/GuardarRetenciones", ("Modo", "ALTA"), ("ExSocios[0].PersonaId", "HTV"), ("ExSocios[0].Importe", "500000"),
                 ("ExSocios[0].Retenciones", "150000"))["success"]);
             Assert.Equal(10, app.Valor<int>("select id_estado_iteracion from iteracion"));

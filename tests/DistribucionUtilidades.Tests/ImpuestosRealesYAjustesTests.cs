@@ -65,14 +65,14 @@ namespace DistribucionUtilidades.Tests
 
             for (int vez = 1; vez <= 2; vez++)
             {
-                c.Post("/Independiente/GuardarImpuestosReales", ("Mes", "3"),
+                Assert.True((bool)c.Post("/Independiente/GuardarImpuestosReales", ("Mes", "3"),
                     ("Socios[0].IdPersona", "MLS"), ("Socios[0].Ganancias", (100 * vez).ToString()), ("Socios[0].SaldoImpuestoCedular", "10"),
-                    ("Socios[1].IdPersona", "RAB"), ("Socios[1].Ganancias", "200"), ("Socios[2].IdPersona", "HTV"), ("Socios[2].Ganancias", "50"));
+                    ("Socios[1].IdPersona", "RAB"), ("Socios[1].Ganancias", "200"), ("Socios[2].IdPersona", "HTV"), ("Socios[2].Ganancias", "50"))["result"]);
                 Assert.Contains("Los datos fueron guardados correctamente.", c.Alertas());
             }
             Assert.Equal(3, app.Valor<int>("select count(*) from impuesto_real where mes = 3"));
             Assert.Equal(210, app.Valor<long>("select ganancias + saldo_impuesto_cedular from impuesto_real where id_persona = 'MLS'"));
-            c.Post("/Independiente/GuardarImpuestosReales", ("Mes", "0"));
+            Assert.False((bool)c.Post("/Independiente/GuardarImpuestosReales", ("Mes", "0"))["result"]);
             Assert.Contains("Ocurrio un error al guardar los impuestos reales.", c.Alertas());
 
             Assert.True((bool)c.Post("/Independiente/CierreImpuestos")["result"]);

@@ -111,6 +111,7 @@ namespace DistribucionUtilidades.Tests
 
             var pdf = await c.GetByteArrayAsync("/Independiente/GenerarRecibo?id=MLS&iteracion=1&modo=True");
             Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
+            Assert.Empty(await c.GetByteArrayAsync("/Independiente/GenerarRecibo?id=HTV&iteracion=2&modo=False"));
 
             var zip = await c.GetByteArrayAsync("/Independiente/GenerarZipDeRecibos?idIteracion=2");
             using (var archivo = new ZipArchive(new MemoryStream(zip)))

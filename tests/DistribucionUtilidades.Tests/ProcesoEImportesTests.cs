@@ -47,6 +47,9 @@ namespace DistribucionUtilidades.Tests
             Assert.True((bool)b["estadoR"] && !(bool)b["estadoP"]);
             Assert.True((bool)fz.Post("/Finanzas/CrearProceso", ("TipoProceso", "Real"))["hasError"]);
             Assert.Equal("0,15;1,1", app.Valor<string>("select string_agg(tipo_proceso || ',' || id_estado_proceso, ';' order by id_proceso) from proceso"));
+            app.Sql("update proceso set tipo_proceso = 0, id_estado_proceso = 11 where id_proceso = 2");
+            b = fz.Post("/Finanzas/ValidacionCrearProcesoBtn");
+            Assert.True((bool)b["hasError"] && !(bool)b["estadoR"]);
         }
 
         [Fact]

@@ -123,7 +123,7 @@ namespace DistribucionUtilidades.BLL
             public string ImporteCifrado { get; set; }
         }
 
-        // socios del proceso con el importe descifrado; en el calculo inicial, sin impuestos/retenciones y con el ajuste del proceso anterior
+        // socios del proceso con el importe descifrado; en el calculo inicial, sin impuestos/retenciones y con el ajuste del último proceso Real anterior
         private static List<SocioImporteDTO> GetSociosProceso(int idProceso, bool calculoInicial)
         {
             using var cn = GeneralBLL.Conexion();
@@ -131,7 +131,7 @@ namespace DistribucionUtilidades.BLL
                 s.porcentaje, s.bono, s.retiro, s.saldo_inicial,
                 case when @calculoInicial then 0 else s.impuestos end as impuestos, case when @calculoInicial then 0 else s.retenciones end as retenciones,
                 case when @calculoInicial then coalesce((select a.ajuste from socio_proceso a where a.id_persona = s.id_persona
-                    and a.id_proceso = (select max(x.id_proceso) from proceso x where x.id_proceso < s.id_proceso)), 0) else s.ajuste_ejercicio_anterior end as ajuste_ejercicio_anterior
+                    and a.id_proceso = (select max(x.id_proceso) from proceso x where x.id_proceso < s.id_proceso and x.tipo_proceso = 1)), 0) else s.ajuste_ejercicio_anterior end as ajuste_ejercicio_anterior
                 from socio_proceso s left join personal p on p.iniciales = s.id_persona where s.id_proceso = @idProceso order by s.socio_egreso, p.nombre", new { idProceso, calculoInicial }).ToList();
             foreach (SocioProcesoCifradoDTO s in lista)
             {

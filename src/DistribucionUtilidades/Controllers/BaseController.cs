@@ -186,6 +186,8 @@ namespace DistribucionUtilidades.Controllers
                 Sesion s = new Sesion();
                 s = SessionHelper.GetObjectFromJson<Sesion>(HttpContext.Session, "Sesion");
                 s.Proceso = GeneralBLL.GetUltimoProcesoActivo();
+                s.Iteraciones.Clear();
+                s.Iteracion = null;
                 if (s.Proceso != null)
                 {
                     if (s.Proceso.IdEstadoProceso >= 11)
@@ -225,7 +227,7 @@ namespace DistribucionUtilidades.Controllers
             if (s.Proceso != null)
             {
                 if ((s.Proceso.TipoProceso == 1 && s.Proceso.IdEstadoProceso == 15)
-                    || (s.Proceso.TipoProceso == 0 && s.Proceso.IdEstadoProceso == 11 && s.Iteracion.IdEstadoIteracion == 21)
+                    || (s.Proceso.TipoProceso == 0 && s.Proceso.IdEstadoProceso == 11 && s.Iteracion?.IdEstadoIteracion == 21)
                     || (s.Proceso.IdEstadoProceso == 12 || s.Proceso.IdEstadoProceso == 15))
                     return true;
                 return false;

@@ -755,7 +755,7 @@ namespace DistribucionUtilidades.Controllers
                     }
                     else
                     {
-                        restanteDisponible= ListaAvance.First().TotalSociosEjercicio;
+                        restanteDisponible= ListaAvance.FirstOrDefault()?.TotalSociosEjercicio ?? 0;
 
                     }
                     switch (sesion.Iteracion.IdEstadoIteracion)

@@ -546,7 +546,7 @@ namespace DistribucionUtilidades.Controllers
 
                             foreach (InfoCuentaSocioDTO item in infoCuentas)
                             {
-                                aaaaa = item.NombreApellido.PadRight(16);
+                                aaaaa = item.NombreApellido.PadRight(16).Substring(0, 16);
                                 lados += (aaaaa +
                                 item.Cuil.ToString("D11") +
                                 fechaPagoString +
@@ -978,6 +978,7 @@ namespace DistribucionUtilidades.Controllers
                 if (BLL.IndependienteBLL.GuardarImpuestosReales(cvm, sesion.Proceso.IdProceso.Value, sesion.UserID))
                 {
                     Success(frmHome, "Los datos fueron guardados correctamente.");
+                    return Json(new { result = true });
                 }
                 else
                 {
@@ -1120,7 +1121,7 @@ namespace DistribucionUtilidades.Controllers
                 string ImporteString = Tools.NumeroALetras(Convert.ToDouble(Math.Abs(info.ImporteNeto)));
                 info.ImporteString = ImporteString;
                 info.Path = Startup.ContentRoot;
-                if (info.Socio != null)
+                if (info.Socio != null && id == ObtenerSesion().UserID)
                 {
                     var pdf = new ViewAsPdf("_Recibo", info)
                     {
@@ -1216,7 +1217,7 @@ namespace DistribucionUtilidades.Controllers
             {
                 Sesion sesion = ObtenerSesion();
 
-                PrincipalContext pc = new PrincipalContext(ContextType.Domain);
+                using PrincipalContext pc = new PrincipalContext(ContextType.Domain);
                 bool autenticado = Startup.IsDevelopment ? true : pc.ValidateCredentials(sesion.UserID, ((LogIn)panelVM.LogInDTO).Password);
 
                 if (!autenticado)

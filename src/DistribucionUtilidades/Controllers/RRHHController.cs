@@ -138,7 +138,7 @@ namespace DistribucionUtilidades.Controllers
             byte[] bytes = new byte[attachment.ContentStream.Length];
             attachment.ContentStream.Read(bytes, 0, (int)attachment.ContentStream.Length);
             string str = "C:\\" + attachment.Name;
-            BinaryWriter BinaryWriter = new BinaryWriter(new FileStream(str, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None));
+            using BinaryWriter BinaryWriter = new BinaryWriter(new FileStream(str, FileMode.Create, FileAccess.Write, FileShare.None));
             BinaryWriter.Write(bytes);
             BinaryWriter.Close();
         }
@@ -507,7 +507,7 @@ namespace DistribucionUtilidades.Controllers
                     {
                         foreach (var item in vm.ExSocios)
                         { 
-                            item.Retenciones = Convert.ToInt64((item.Importe - Convert.ToInt64(minNoImponible)) * _configuration.GetValue<decimal>("AppSettings:IGGG"));
+                            item.Retenciones = Math.Max(0, Convert.ToInt64((item.Importe - Convert.ToInt64(minNoImponible)) * _configuration.GetValue<decimal>("AppSettings:IGGG")));
                         }
                     }
                     else
@@ -674,7 +674,7 @@ namespace DistribucionUtilidades.Controllers
                     var fechaMinima = new DateTime(sesion.Iteracion.Anio.Value, sesion.Iteracion.Mes.Value, 1);
                     var nombreMes = DateTimeFormatInfo.CurrentInfo.GetMonthName(sesion.Iteracion.Mes.Value);
 
-                    if (fecha > fechaMinima && fecha > DateTime.Now)
+                    if (fecha >= fechaMinima && fecha >= DateTime.Today)
                     {
                         if (RrhhBLL.GuardarFechaPago(fecha, sesion.Iteracion.IdIteracion.Value, sesion.Proceso.IdProceso.Value, sesion.UserID))
                         {
@@ -723,9 +723,8 @@ namespace DistribucionUtilidades.Controllers
                                     Tools.GrabarErrorLog(ex);
                                     Danger(frmHome, "Ocurrió un error al obtener la información de los socios.");
                                 }
-
-                                return Json(new { success = true });
                             }
+                            return Json(new { success = true });
                         }
                         else
                         {
@@ -992,13 +991,13 @@ namespace DistribucionUtilidades.Controllers
                                         q.Contenido = "La iteración cambió al estado -> Iteración Completada.<br/>Por favor realice los ajustes correspondientes. <br/> El proceso ha cambiado al estado -> Ajustes Pendientes.";
                                         Tools.SendMail(q);
                                         Success(frmHome, "Se le envió un mail al responsable de la siguiente etapa.");
-                                        return Json(new { success = true });
                                     }
                                     catch (Exception ex)
                                     {
                                         Tools.GrabarErrorLog(ex);
                                         Danger(frmHome, "Ocurrió un error en el envío del mail.");
                                     }
+                                    return Json(new { success = true });
                                 }
                                 else
                                 {
@@ -1100,7 +1099,7 @@ namespace DistribucionUtilidades.Controllers
 
                 foreach (InfoCuentaSocioDTO item in lista)
                 {
-                    detalleNombre = item.NombreApellido.PadRight(16);
+                    detalleNombre = item.NombreApellido.PadRight(16).Substring(0, 16);
                     body = body + detalleNombre + item.Cuil.ToString("D11") + fecha + (item.TipoDeCuenta ? "A" : "C") + tipoCuentaS + ((TipoBanco == (int)enumTipoBancoCBU.Frances_886) ? item.Cbu.PadLeft(12, '0') : "000000000000") +
                            ((TipoBanco == (int)enumTipoBancoCBU.BAPRO_923) ? item.Cbu.PadLeft(26, '0') : "00000000000000000000000000") + codBanco + tipoMonedaRow + item.Importe.ToString("D12") + "00" + filler1 + filler2 + fechaDisponiblePago + codigoConcepto + codigoRechazo + filler3 + "\r\n";
                 }
