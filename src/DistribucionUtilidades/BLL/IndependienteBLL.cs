@@ -184,7 +184,7 @@ namespace DistribucionUtilidades.BLL
         public static List<ConsultaPagoDTO> GetPagosSociosByProceso(int idProceso)
         {
             using var cn = GeneralBLL.Conexion();
-            return cn.Query<ConsultaPagoDTO>(@"select i.id_iteracion, " + NombresMeses + @"[i.mes] as mes, to_char(coalesce(s.fecha_pago, i.fecha_pago), 'DD/MM/YYYY') as fecha_pago,
+            return cn.Query<ConsultaPagoDTO>(@"select i.id_iteracion, " + NombresMeses + @"[i.mes] as mes, to_char(coalesce(i.fecha_pago, s.fecha_pago), 'DD/MM/YYYY') as fecha_pago,
                 i.es_distribucion_en_pesos as pago_en_pesos, s.id_persona, p.nombre as socio, coalesce(s.importe_final, 0) as importe
                 from iteracion_socio s join iteracion i on i.id_iteracion = s.id_iteracion left join personal p on p.iniciales = s.id_persona
                 where i.id_proceso = @idProceso and s.pagado order by i.id_iteracion, s.socio_egreso, p.nombre", new { idProceso }).ToList();
