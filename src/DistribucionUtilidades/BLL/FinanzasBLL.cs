@@ -161,7 +161,7 @@ namespace DistribucionUtilidades.BLL
             return GetSociosProceso(idProceso, false);
         }
 
-        public static bool RechazarBonosRetiros(string notaRevision, int idProceso, string usuario) => GeneralBLL.RechazarProceso(idProceso, (int)enumEstadoProceso.INFO_AUDITORIA_OBSERVADA, "BONOS_RETIROS", notaRevision, usuario);
+        public static bool RechazarBonosRetiros(string notaRevision, int idProceso, string usuario) => GeneralBLL.RechazarProceso(idProceso, (int)enumEstadoProceso.BONOS_RETIROS_RECHAZADOS, "BONOS_RETIROS", notaRevision, usuario);
 
         public static bool GuardarValoresIniciales(QValoresIniciales data, string usuario, int idEstado, int idProceso)
         {
@@ -225,7 +225,7 @@ namespace DistribucionUtilidades.BLL
             using var cn = GeneralBLL.Conexion();
             using var tx = cn.BeginTransaction();
             IndependienteBLL.GuardarImportesImpuestos(cn, tx, socios, idProceso);
-            cn.Execute("update proceso set id_estado_proceso = @estado where id_proceso = @idProceso", new { estado = ConstantHelpers.ESTADO_PROCESO.IMPUESTOS_ESTIMADOS, idProceso }, tx);
+            cn.Execute("update proceso set id_estado_proceso = @estado where id_proceso = @idProceso", new { estado = ConstantHelpers.ESTADO_PROCESO.EN_ITERACION, idProceso }, tx);
             int idIteracion = cn.ExecuteScalar<int>(@"insert into iteracion (id_proceso, nro_iteracion, mes, anio, id_estado_iteracion, usuario)
                 values (@idProceso, (select coalesce(max(nro_iteracion), 0) + 1 from iteracion where id_proceso = @idProceso), @mes, @anio, @estado, @usuario) returning id_iteracion",
                 new { idProceso, mes = cvm.Mes, anio, estado = ConstantHelpers.ESTADO_ITERACION.ALTA, usuario }, tx);

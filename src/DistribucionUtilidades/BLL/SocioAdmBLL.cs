@@ -68,7 +68,7 @@ namespace DistribucionUtilidades.BLL
 
         public static bool RechazarCalculosIniciales(string notaRevision, int idProceso, string usuario) => GeneralBLL.RechazarProceso(idProceso, ConstantHelpers.ESTADO_PROCESO.RECHAZO_VALOR_INICIAL, "CALCULOS_INICIALES", notaRevision, usuario);
 
-        public static bool AprobacionCalculosIniciales(int idProceso, string usuario) => GeneralBLL.CambiarEstadoProceso(idProceso, ConstantHelpers.ESTADO_PROCESO.CBR_CALCULOS_INICIALES_CARGADOS);
+        public static bool AprobacionCalculosIniciales(int idProceso, string usuario) => GeneralBLL.CambiarEstadoProceso(idProceso, ConstantHelpers.ESTADO_PROCESO.CALCULOS_INICIALES_VALIDADOS);
         #endregion
 
         #region Iteraciones y ajustes

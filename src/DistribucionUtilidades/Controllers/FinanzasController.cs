@@ -508,7 +508,7 @@ namespace DistribucionUtilidades.Controllers
 
                         if (cantSociosModif == 0 && cantExSociosModif == 0)
                         {
-                            if (FinanzasBLL.GuardarValoresIniciales(Data, sesion.UserID, ConstantHelpers.ESTADO_PROCESO.CBR_CALCULOS_INICIALES_CARGADOS, sesion.Proceso.IdProceso.Value))
+                            if (FinanzasBLL.GuardarValoresIniciales(Data, sesion.UserID, ConstantHelpers.ESTADO_PROCESO.CALCULOS_INICIALES_VALIDADOS, sesion.Proceso.IdProceso.Value))
                             {
                                 Success(frmHome, "Los datos se guardaron correctamente. El proceso cambió de estado.");
                                 return Json(new { hasError = true });
@@ -520,7 +520,7 @@ namespace DistribucionUtilidades.Controllers
                         }
                         else
                         {
-                            if (FinanzasBLL.GuardarValoresIniciales(Data, sesion.UserID, ConstantHelpers.ESTADO_PROCESO.CARGA_VALORES_INICIALES, sesion.Proceso.IdProceso.Value))
+                            if (FinanzasBLL.GuardarValoresIniciales(Data, sesion.UserID, ConstantHelpers.ESTADO_PROCESO.CALCULOS_INICIALES_MODIFICADOS, sesion.Proceso.IdProceso.Value))
                             {
                                 Success(frmHome, "Los datos se guardaron correctamente. El proceso cambió de estado.");
                                 //EN ESTE CASO EL VALOR INICIAL CAMBIÓ Y DEBEMOS NOTIFICAR A SOCIOADMIN 
@@ -554,7 +554,7 @@ namespace DistribucionUtilidades.Controllers
                         //uso el mismo procedimiento porque necesito que siga por los saldos modificados y obtenga la nota de revisión
                         if (cantSociosModif != 0 || cantExSociosModif != 0)
                         {
-                            if (FinanzasBLL.GuardarValoresInicialesModificados(Data, sesion.UserID, ConstantHelpers.ESTADO_PROCESO.CARGA_VALORES_INICIALES, sesion.Proceso.IdProceso.Value))
+                            if (FinanzasBLL.GuardarValoresInicialesModificados(Data, sesion.UserID, ConstantHelpers.ESTADO_PROCESO.CALCULOS_INICIALES_MODIFICADOS, sesion.Proceso.IdProceso.Value))
                             {
                                 Success(frmHome, "Los datos se guardaron correctamente. El proceso cambió de estado.");
                                 //EN ESTE CASO EL VALOR INICIAL CAMBIÓ Y DEBEMOS NOTIFICAR A SOCIOADMIN 
@@ -653,8 +653,8 @@ namespace DistribucionUtilidades.Controllers
                 }
 
                 //CONTROL DE ESTADOS [con esto ya me aseguro que si es la fin de la distribución no llega aca]
-                if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.CBR_CALCULOS_INICIALES_CARGADOS
-                    || (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.IMPUESTOS_ESTIMADOS && sesion.Iteracion.IdEstadoIteracion >= 16))
+                if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.CALCULOS_INICIALES_VALIDADOS
+                    || (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion >= 16))
                 {
                     var ListaSocios = FinanzasBLL.GetImpuestosEstimados(sesion.Proceso.IdProceso.Value);
 
@@ -709,8 +709,8 @@ namespace DistribucionUtilidades.Controllers
         {
             var sesion = ObtenerSesion();
 
-            if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.CBR_CALCULOS_INICIALES_CARGADOS
-                    || (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.IMPUESTOS_ESTIMADOS && sesion.Iteracion.IdEstadoIteracion >= 16))
+            if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.CALCULOS_INICIALES_VALIDADOS
+                    || (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion >= 16))
             {
                 try
                 {
@@ -739,7 +739,7 @@ namespace DistribucionUtilidades.Controllers
             try
             {
                 var sesion = ObtenerSesion();
-                if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.IMPUESTOS_ESTIMADOS
+                if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.EN_ITERACION
                     && (sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.ALTA || sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.RECHAZADA) )
                 {
                     var vm = new CargaDeValorDistribucionIteracionVM();
@@ -793,7 +793,7 @@ namespace DistribucionUtilidades.Controllers
         {
             var sesion = ObtenerSesion();
             bool respuesta = false;
-            if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.IMPUESTOS_ESTIMADOS 
+            if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.EN_ITERACION 
                 && (sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.ALTA || sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.RECHAZADA))
             {
                 try
@@ -863,10 +863,10 @@ namespace DistribucionUtilidades.Controllers
 
                 var vm = new ValidacionDistribucionIteracionVM();
                 ViewBag.TipoProceso = sesion.Proceso.TipoProceso;
-                if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.IMPUESTOS_ESTIMADOS
-                    && (sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.APROBADA_IMPOESTIMADOS
-                    || sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.APROBADO_GASTOSRETENCIONES_HALFGO
-                    || sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.APROBADO_GASTOSRETENCIONES))
+                if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.EN_ITERACION
+                    && (sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.RETENCIONES_PENDIENTES_DE_APROBACION
+                    || sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.GASTOS_CORREGIDOS_PENDIENTES_DE_APROBACION
+                    || sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.RETENCIONES_CORREGIDAS_PENDIENTES_DE_APROBACION))
                 {
                     vm.enPesos = sesion.Iteracion.EsDistribucionEnPesos.Value;
                     var ListaReporte = FinanzasBLL.GetDistribucionFinalIteracion(sesion.Iteracion.IdIteracion.Value);
@@ -943,9 +943,9 @@ namespace DistribucionUtilidades.Controllers
         public JsonResult RechazarDistribucion(string NotaRevision, bool rechazoGastos, bool rechazoRetenciones)
         {
             var sesion = ObtenerSesion();
-            if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.IMPUESTOS_ESTIMADOS 
-                && (sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.APROBADA_IMPOESTIMADOS || sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.APROBADO_GASTOSRETENCIONES_HALFGO
-                    || sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.APROBADO_GASTOSRETENCIONES))
+            if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.EN_ITERACION 
+                && (sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.RETENCIONES_PENDIENTES_DE_APROBACION || sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.GASTOS_CORREGIDOS_PENDIENTES_DE_APROBACION
+                    || sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.RETENCIONES_CORREGIDAS_PENDIENTES_DE_APROBACION))
             {
                 try
                 {
@@ -1005,9 +1005,9 @@ namespace DistribucionUtilidades.Controllers
         public JsonResult AprobarDistribucion(List<SocioDistribucionIteracionDTO> lista)
         {
             var sesion = ObtenerSesion();
-            if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.IMPUESTOS_ESTIMADOS
-                && (sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.APROBADA_IMPOESTIMADOS || sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.APROBADO_GASTOSRETENCIONES_HALFGO
-                    || sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.APROBADO_GASTOSRETENCIONES))
+            if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.EN_ITERACION
+                && (sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.RETENCIONES_PENDIENTES_DE_APROBACION || sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.GASTOS_CORREGIDOS_PENDIENTES_DE_APROBACION
+                    || sesion.Iteracion.IdEstadoIteracion == ConstantHelpers.ESTADO_ITERACION.RETENCIONES_CORREGIDAS_PENDIENTES_DE_APROBACION))
             {
                 try
                 {
@@ -1083,7 +1083,7 @@ namespace DistribucionUtilidades.Controllers
             var sesion = ObtenerSesion();
             ViewBag.TipoProceso = sesion.Proceso.TipoProceso;
             var vm = new CargaAjustesEjercicioVM();
-            if(sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.DISTRIBUCION_APROBADA || sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.RECHAZO_AJUSTES)
+            if(sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.AJUSTES_PENDIENTES || sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.RECHAZO_AJUSTES)
             {
                 if (sesion.Proceso.CierreImpuestosReales)
                 {
@@ -1096,7 +1096,7 @@ namespace DistribucionUtilidades.Controllers
                         var listaImporteSaldoInicial = IndependienteBLL.GetSaldoInicialAndTotalDistribuido(sesion.Proceso.IdProceso.Value);
 
                         var listaDataAjustes = new List<AjusteEjercicioDTO>();
-                        if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.DISTRIBUCION_APROBADA) // VOY AL MODO ALTA
+                        if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.AJUSTES_PENDIENTES) // VOY AL MODO ALTA
                         {
                             vm.Modo = "ALTA";
                         }
@@ -1200,7 +1200,7 @@ namespace DistribucionUtilidades.Controllers
         {
             var sesion = ObtenerSesion();
             bool respuesta = false;
-            if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.DISTRIBUCION_APROBADA || sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.RECHAZO_AJUSTES)
+            if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.AJUSTES_PENDIENTES || sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.RECHAZO_AJUSTES)
             {
                 try
                 {
@@ -1263,7 +1263,7 @@ namespace DistribucionUtilidades.Controllers
         public JsonResult RechazarImpuestosReales(string NotaRevision)
         {
             var sesion = ObtenerSesion();
-            if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.DISTRIBUCION_APROBADA || sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.RECHAZO_AJUSTES)
+            if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.AJUSTES_PENDIENTES || sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.RECHAZO_AJUSTES)
             {
                 try
                 {

@@ -33,7 +33,7 @@ namespace DistribucionUtilidades.Controllers
             Sesion sesion = ObtenerSesion();
             ViewBag.TipoProceso = sesion.Proceso.TipoProceso;
 
-            if (sesion.Proceso.IdEstadoProceso >= (int)enumEstadoProceso.DIStRIBUCION_COMPLETADA)
+            if (sesion.Proceso.IdEstadoProceso >= (int)enumEstadoProceso.IMPORTES_APROBADOS)
             {
                 return PartialView(frmInfoAuditores);
             }
@@ -46,7 +46,7 @@ namespace DistribucionUtilidades.Controllers
         public JsonResult EnvioInfoAuditores(string PasswordExcel)
         {
             Sesion sesion = ObtenerSesion();
-            if (sesion.Proceso.IdEstadoProceso >= (int)enumEstadoProceso.DIStRIBUCION_COMPLETADA)
+            if (sesion.Proceso.IdEstadoProceso >= (int)enumEstadoProceso.IMPORTES_APROBADOS)
             {
                 try
                 {
@@ -68,7 +68,7 @@ namespace DistribucionUtilidades.Controllers
                     q.Adjunto = attachment;
                     Tools.SendMailAlways(q);
 
-                    if (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.DIStRIBUCION_COMPLETADA)
+                    if (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.IMPORTES_APROBADOS)
                     {
                         if (RrhhBLL.CambiarEstadoProceso(sesion.Proceso.IdProceso.Value, sesion.UserID))
                         {
@@ -152,10 +152,10 @@ namespace DistribucionUtilidades.Controllers
                 CargaBonosYRetirosVM vm = new CargaBonosYRetirosVM();
                 ViewBag.TipoProceso = sesion.Proceso.TipoProceso;
                 if ((sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.INGRESO_DE_BONOS_Y_RETIROS) ||
-                    (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.INFO_AUDITORIA_OBSERVADA) ||
-                    (sesion.Proceso.TipoProceso == 0 && sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.DIStRIBUCION_COMPLETADA))
+                    (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.BONOS_RETIROS_RECHAZADOS) ||
+                    (sesion.Proceso.TipoProceso == 0 && sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.IMPORTES_APROBADOS))
                 {
-                    if ((sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.INGRESO_DE_BONOS_Y_RETIROS) || (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.DIStRIBUCION_COMPLETADA))
+                    if ((sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.INGRESO_DE_BONOS_Y_RETIROS) || (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.IMPORTES_APROBADOS))
                         vm.Modo = "ALTA";
                     else
                     {
@@ -230,8 +230,8 @@ namespace DistribucionUtilidades.Controllers
         {
             Sesion sesion = ObtenerSesion();
             if ((sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.INGRESO_DE_BONOS_Y_RETIROS) ||
-                (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.INFO_AUDITORIA_OBSERVADA) ||
-                (sesion.Proceso.TipoProceso == 0 && sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.DIStRIBUCION_COMPLETADA))
+                (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.BONOS_RETIROS_RECHAZADOS) ||
+                (sesion.Proceso.TipoProceso == 0 && sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.IMPORTES_APROBADOS))
             {
                 try
                 {
@@ -308,15 +308,15 @@ namespace DistribucionUtilidades.Controllers
                 vm.MontoDistribucion = sesion.Iteracion.ImporteBruto.Value;
                 vm.NroIteracion = sesion.Iteracion.NroIteracion.Value;
                 ViewBag.TipoProceso = sesion.Proceso.TipoProceso;
-                if (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.CARGA_DE_GASTOS_DE_VIAJES
+                if (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION
                     && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.PendienteCarga)
                 {
                     vm.Modo = "ALTA";
                 }
                 else
                 {
-                    if (sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Cargado ||
-                        sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Rev_retenciones_completa ||
+                    if (sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Ret_corregidas ||
+                        sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Gastos_y_ret_observados ||
                         sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Carga_Observada)
                     {
                         vm.Modo = "EDICION";
@@ -411,10 +411,10 @@ namespace DistribucionUtilidades.Controllers
         {
             Sesion sesion = ObtenerSesion();
             var existeias = 0;
-            if ((sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.CARGA_DE_GASTOS_DE_VIAJES && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.PendienteCarga) ||
-                (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.CARGA_DE_GASTOS_DE_VIAJES && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Cargado) ||
-                (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.CARGA_DE_GASTOS_DE_VIAJES && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Rev_retenciones_completa) ||
-                (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.CARGA_DE_GASTOS_DE_VIAJES && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Carga_Observada))
+            if ((sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.PendienteCarga) ||
+                (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Ret_corregidas) ||
+                (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Gastos_y_ret_observados) ||
+                (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Carga_Observada))
             {
                 try
                 {
@@ -434,10 +434,10 @@ namespace DistribucionUtilidades.Controllers
                     {
                         switch (sesion.Iteracion.IdEstadoIteracion)
                         {
-                            case (int)enumEstadoIteracion.Cargado:
+                            case (int)enumEstadoIteracion.Ret_corregidas:
                                 existeias = 7;
                                 break;
-                            case (int)enumEstadoIteracion.Rev_retenciones_completa:
+                            case (int)enumEstadoIteracion.Gastos_y_ret_observados:
                                 existeias = 8;
                                 break;
                             case (int)enumEstadoIteracion.Carga_Observada:
@@ -487,9 +487,9 @@ namespace DistribucionUtilidades.Controllers
                 vm.enPesos = sesion.Iteracion.EsDistribucionEnPesos.Value;
 
                 ViewBag.TipoProceso = sesion.Proceso.TipoProceso;
-                if (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.CARGA_DE_GASTOS_DE_VIAJES
+                if (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION
                     && (sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.En_revision ||
-                        sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Rev_retenciones_observada))
+                        sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Importe_dolares_aprobado))
                 {
                     vm.Modo = "ALTA";
                     vm.ExSocios = RrhhBLL.GetExSociosRetenciones(sesion.Iteracion.IdIteracion.Value);
@@ -523,8 +523,8 @@ namespace DistribucionUtilidades.Controllers
                 }
                 else
                 {
-                    if (sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Ret_cargadas ||
-                        sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Rev_retenciones_completa ||
+                    if (sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Ret_observadas ||
+                        sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Gastos_y_ret_observados ||
                         sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Rev_gastos_completa)
                     {
                         vm.Modo = "EDICION";
@@ -550,11 +550,11 @@ namespace DistribucionUtilidades.Controllers
         {
             Sesion sesion = ObtenerSesion();
             var existeias = 0;
-            if ((sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.CARGA_DE_GASTOS_DE_VIAJES && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.En_revision) ||
-                (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.CARGA_DE_GASTOS_DE_VIAJES && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Rev_retenciones_observada) ||
-                (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.CARGA_DE_GASTOS_DE_VIAJES && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Ret_cargadas) ||
-                (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.CARGA_DE_GASTOS_DE_VIAJES && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Rev_retenciones_completa) || 
-                (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.CARGA_DE_GASTOS_DE_VIAJES && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Rev_gastos_completa)
+            if ((sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.En_revision) ||
+                (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Importe_dolares_aprobado) ||
+                (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Ret_observadas) ||
+                (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Gastos_y_ret_observados) || 
+                (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Rev_gastos_completa)
                  )
             {
                 try
@@ -591,10 +591,10 @@ namespace DistribucionUtilidades.Controllers
                     {
                         switch (sesion.Iteracion.IdEstadoIteracion)
                         {
-                            case (int)enumEstadoIteracion.Ret_cargadas:
+                            case (int)enumEstadoIteracion.Ret_observadas:
                                 existeias = 11;
                                 break;
-                            case (int)enumEstadoIteracion.Rev_retenciones_completa:
+                            case (int)enumEstadoIteracion.Gastos_y_ret_observados:
                                 existeias = 12;
                                 break;
                             case (int)enumEstadoIteracion.Rev_gastos_completa:
@@ -649,7 +649,7 @@ namespace DistribucionUtilidades.Controllers
             Sesion sesion = ObtenerSesion();
             CargaFechaPagoVM vm = new CargaFechaPagoVM();
             ViewBag.TipoProceso = sesion.Proceso.TipoProceso;
-            if (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.CARGA_DE_GASTOS_DE_VIAJES
+            if (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION
                 && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.CargaFechaPago)
             {
                 vm.MesIteracion = new DateTime(2021, sesion.Iteracion.Mes.Value, 1).ToString("MMMM", new CultureInfo("es-ES"));
@@ -667,7 +667,7 @@ namespace DistribucionUtilidades.Controllers
         {
             StringBuilder mensaje = new StringBuilder();
             Sesion sesion = ObtenerSesion();
-            if (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.CARGA_DE_GASTOS_DE_VIAJES && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.CargaFechaPago)
+            if (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.CargaFechaPago)
             {
                 try
                 {
@@ -758,7 +758,7 @@ namespace DistribucionUtilidades.Controllers
         {
             Sesion sesion = ObtenerSesion();
             ViewBag.TipoProceso = sesion.Proceso.TipoProceso;
-            if (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.CARGA_DE_GASTOS_DE_VIAJES)
+            if (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION)
             {
 
                 if (sesion.Iteraciones.Count(xx => xx.IdEstadoIteracion == (int)enumEstadoIteracion.FechaPagoIngresada) > 0)
@@ -816,7 +816,7 @@ namespace DistribucionUtilidades.Controllers
             {
                 Sesion sesion = ObtenerSesion();
                 ViewBag.TipoProceso = sesion.Proceso.TipoProceso;
-                if (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.CARGA_DE_GASTOS_DE_VIAJES
+                if (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION
                     && (sesion.Iteraciones.Count(xx => xx.IdEstadoIteracion == (int)enumEstadoIteracion.CuentasValidadas)) > 0)
                 {
 
@@ -900,15 +900,15 @@ namespace DistribucionUtilidades.Controllers
             {
                 Sesion sesion = ObtenerSesion();
                 ViewBag.TipoProceso = sesion.Proceso.TipoProceso;
-                if (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.CARGA_DE_GASTOS_DE_VIAJES
-                    && ((sesion.Iteraciones.Count(xx => xx.IdEstadoIteracion == (int)enumEstadoIteracion.EsperandoGeneracionDoc)) > 0 ||
-                        sesion.Iteraciones.Count(xx => xx.IdEstadoIteracion == (int)enumEstadoIteracion.GenerandoDocumentos) > 0))
+                if (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION
+                    && ((sesion.Iteraciones.Count(xx => xx.IdEstadoIteracion == (int)enumEstadoIteracion.ConstanciaPagoIngresada)) > 0 ||
+                        sesion.Iteraciones.Count(xx => xx.IdEstadoIteracion == (int)enumEstadoIteracion.ConstanciaPagoOmitida) > 0))
                 {
                     CargaGeneracionDocsPagosVM vm = new CargaGeneracionDocsPagosVM();
-                    IteracionDTO iteracion = sesion.Iteraciones.Where(xx => xx.IdEstadoIteracion == (int)enumEstadoIteracion.EsperandoGeneracionDoc).FirstOrDefault();
+                    IteracionDTO iteracion = sesion.Iteraciones.Where(xx => xx.IdEstadoIteracion == (int)enumEstadoIteracion.ConstanciaPagoIngresada).FirstOrDefault();
                     if (iteracion == null)
                     {
-                        iteracion = sesion.Iteraciones.Where(xx => xx.IdEstadoIteracion == (int)enumEstadoIteracion.GenerandoDocumentos).First();
+                        iteracion = sesion.Iteraciones.Where(xx => xx.IdEstadoIteracion == (int)enumEstadoIteracion.ConstanciaPagoOmitida).First();
                     }
                     List<PagoSocioDTO> socios = RrhhBLL.GetSociosYTipoPago(iteracion.IdIteracion.Value);
                     vm.EsPagoEnPesos = socios.Select(item => item.PagoEnPesos).First();
@@ -961,9 +961,9 @@ namespace DistribucionUtilidades.Controllers
         public JsonResult RegistrarPago(List<string> Socios, int IdIteracion)
         {
             Sesion sesion = ObtenerSesion();
-            if (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.CARGA_DE_GASTOS_DE_VIAJES &&
-                ((sesion.Iteraciones.Count(xx => xx.IdEstadoIteracion == (int)enumEstadoIteracion.EsperandoGeneracionDoc && xx.IdIteracion == IdIteracion)) > 0 ||
-                (sesion.Iteraciones.Count(xx => xx.IdEstadoIteracion == (int)enumEstadoIteracion.GenerandoDocumentos && xx.IdIteracion == IdIteracion)) > 0)
+            if (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION &&
+                ((sesion.Iteraciones.Count(xx => xx.IdEstadoIteracion == (int)enumEstadoIteracion.ConstanciaPagoIngresada && xx.IdIteracion == IdIteracion)) > 0 ||
+                (sesion.Iteraciones.Count(xx => xx.IdEstadoIteracion == (int)enumEstadoIteracion.ConstanciaPagoOmitida && xx.IdIteracion == IdIteracion)) > 0)
                 )
             {
                 try

@@ -648,7 +648,7 @@ namespace DistribucionUtilidades.Controllers
             ViewBag.TipoProceso = sesion.Proceso.TipoProceso;
             ValidacionAjusteEjercicioVM vm = new ValidacionAjusteEjercicioVM();
 
-            if (sesion.Proceso.IdEstadoProceso == (int)Enumerators.Estados.IndependienteRealizado)
+            if (sesion.Proceso.IdEstadoProceso == (int)Enumerators.Estados.AjustesEjercicio_Cargados)
             {
                 try
                 {
@@ -744,7 +744,7 @@ namespace DistribucionUtilidades.Controllers
         public JsonResult AprobarAjusteEjercicio()
         {
             Sesion sesion = ObtenerSesion();
-            if (sesion.Proceso.IdEstadoProceso == (int)Enumerators.Estados.IndependienteRealizado)
+            if (sesion.Proceso.IdEstadoProceso == (int)Enumerators.Estados.AjustesEjercicio_Cargados)
             {
                 try
                 {
@@ -775,7 +775,7 @@ namespace DistribucionUtilidades.Controllers
         public JsonResult RechazarAjusteEjercicio(string NotaRevision)
         {
             Sesion sesion = ObtenerSesion();
-            if (sesion.Proceso.IdEstadoProceso == (int)Enumerators.Estados.IndependienteRealizado)
+            if (sesion.Proceso.IdEstadoProceso == (int)Enumerators.Estados.AjustesEjercicio_Cargados)
             {
                 try
                 {
