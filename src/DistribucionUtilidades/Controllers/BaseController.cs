@@ -190,7 +190,7 @@ namespace DistribucionUtilidades.Controllers
                 s.Iteracion = null;
                 if (s.Proceso != null)
                 {
-                    if (s.Proceso.IdEstadoProceso >= 11)
+                    if (s.Proceso.IdEstadoProceso >= ConstantHelpers.ESTADO_PROCESO.EN_ITERACION)
                     {
                         s.Iteraciones = GeneralBLL.GetIdIteraciones(s.Proceso.IdProceso.Value);
 
@@ -212,7 +212,7 @@ namespace DistribucionUtilidades.Controllers
             Sesion s = ObtenerSesion();
             if(s.Proceso!=null)
             {
-                if(s.Proceso.TipoProceso == 1 && s.Proceso.IdEstadoProceso == 15)
+                if(s.Proceso.TipoProceso == (int)Enums.TipoProceso.Real && s.Proceso.IdEstadoProceso == (int)Enums.EstadoProceso.AjustesAprobados)
                 {
                     return true;
                 }
@@ -226,9 +226,9 @@ namespace DistribucionUtilidades.Controllers
             Sesion s = ObtenerSesion();
             if (s.Proceso != null)
             {
-                if ((s.Proceso.TipoProceso == 1 && s.Proceso.IdEstadoProceso == 15)
-                    || (s.Proceso.TipoProceso == 0 && s.Proceso.IdEstadoProceso == 11 && s.Iteracion?.IdEstadoIteracion == 21)
-                    || (s.Proceso.IdEstadoProceso == 12 || s.Proceso.IdEstadoProceso == 15))
+                if ((s.Proceso.TipoProceso == (int)Enums.TipoProceso.Real && s.Proceso.IdEstadoProceso == (int)Enums.EstadoProceso.AjustesAprobados)
+                    || (s.Proceso.TipoProceso == (int)Enums.TipoProceso.Provisorio && s.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.EN_ITERACION && s.Iteracion?.IdEstadoIteracion == (int)Enums.EstadoIteracion.IteraciónCompletada)
+                    || (s.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.AJUSTES_PENDIENTES || s.Proceso.IdEstadoProceso == (int)Enums.EstadoProceso.AjustesAprobados))
                     return true;
                 return false;
             }

@@ -654,7 +654,7 @@ namespace DistribucionUtilidades.Controllers
 
                 //CONTROL DE ESTADOS [con esto ya me aseguro que si es la fin de la distribución no llega aca]
                 if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.CALCULOS_INICIALES_VALIDADOS
-                    || (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion >= 16))
+                    || (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion >= (int)enumEstadoIteracion.FechaPagoIngresada))
                 {
                     var ListaSocios = FinanzasBLL.GetImpuestosEstimados(sesion.Proceso.IdProceso.Value);
 
@@ -710,7 +710,7 @@ namespace DistribucionUtilidades.Controllers
             var sesion = ObtenerSesion();
 
             if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.CALCULOS_INICIALES_VALIDADOS
-                    || (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion >= 16))
+                    || (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion >= (int)enumEstadoIteracion.FechaPagoIngresada))
             {
                 try
                 {

@@ -510,7 +510,7 @@ namespace DistribucionUtilidades.Controllers
 
                             nroConvenio = infoTordevik.NroConvenio.ToString("D6");
                             string CUIT = infoTordevik.Cuit.ToString("D11");
-                            string tipoCuenta = infoTordevik.TipoCuenta == 1 ? "A" : "C";
+                            string tipoCuenta = infoTordevik.TipoCuenta == (int)enumTipoCuentaSocio.Caja_Ahorro ? "A" : "C";
                             string monedaCuenta = "1";
                             string nroCuenta = infoTordevik.NroCuenta.ToString("D12");
                             string caracteresVacios = "00000000000000000000000000";
@@ -552,8 +552,8 @@ namespace DistribucionUtilidades.Controllers
                                 fechaPagoString +
                                 (item.TipoDeCuenta ? "A" : "C") +
                                 codigoRegistro +
-                                (TipoBanco == 1 ? item.Cbu.PadLeft(12, '0') : "000000000000") +
-                                (TipoBanco == 2 ? item.Cbu.PadLeft(26, '0') : "00000000000000000000000000") +
+                                (TipoBanco == (int)enumTipoBancoCBU.Frances_886 ? item.Cbu.PadLeft(12, '0') : "000000000000") +
+                                (TipoBanco == (int)enumTipoBancoCBU.BAPRO_923 ? item.Cbu.PadLeft(26, '0') : "00000000000000000000000000") +
                                 codigoBanco +
                                 codigoMonedaCuenta +
                                 item.Importe.ToString("D12") +
@@ -1000,7 +1000,7 @@ namespace DistribucionUtilidades.Controllers
             {
                 if (BLL.IndependienteBLL.CierreImpuestosReales(sesion.Proceso.IdProceso.Value, sesion.UserID))
                 {
-                    if (sesion.Proceso.IdEstadoProceso == 12)
+                    if (sesion.Proceso.IdEstadoProceso == ConstantHelpers.ESTADO_PROCESO.AJUSTES_PENDIENTES)
                     {
                         try
                         {

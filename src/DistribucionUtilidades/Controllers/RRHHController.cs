@@ -153,7 +153,7 @@ namespace DistribucionUtilidades.Controllers
                 ViewBag.TipoProceso = sesion.Proceso.TipoProceso;
                 if ((sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.INGRESO_DE_BONOS_Y_RETIROS) ||
                     (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.BONOS_RETIROS_RECHAZADOS) ||
-                    (sesion.Proceso.TipoProceso == 0 && sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.IMPORTES_APROBADOS))
+                    (sesion.Proceso.TipoProceso == (int)Enums.TipoProceso.Provisorio && sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.IMPORTES_APROBADOS))
                 {
                     if ((sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.INGRESO_DE_BONOS_Y_RETIROS) || (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.IMPORTES_APROBADOS))
                         vm.Modo = "ALTA";
@@ -231,7 +231,7 @@ namespace DistribucionUtilidades.Controllers
             Sesion sesion = ObtenerSesion();
             if ((sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.INGRESO_DE_BONOS_Y_RETIROS) ||
                 (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.BONOS_RETIROS_RECHAZADOS) ||
-                (sesion.Proceso.TipoProceso == 0 && sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.IMPORTES_APROBADOS))
+                (sesion.Proceso.TipoProceso == (int)Enums.TipoProceso.Provisorio && sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.IMPORTES_APROBADOS))
             {
                 try
                 {
@@ -410,7 +410,7 @@ namespace DistribucionUtilidades.Controllers
         public JsonResult GuardarGastosViajes(CargaDeGastosVM cvm)
         {
             Sesion sesion = ObtenerSesion();
-            var existeias = 0;
+            var idEstado = 0;
             if ((sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.PendienteCarga) ||
                 (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Ret_corregidas) ||
                 (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Gastos_y_ret_observados) ||
@@ -435,17 +435,17 @@ namespace DistribucionUtilidades.Controllers
                         switch (sesion.Iteracion.IdEstadoIteracion)
                         {
                             case (int)enumEstadoIteracion.Ret_corregidas:
-                                existeias = 7;
+                                idEstado = ConstantHelpers.ESTADO_ITERACION.GASTOS_CORREGIDOS_PENDIENTES_DE_APROBACION;
                                 break;
                             case (int)enumEstadoIteracion.Gastos_y_ret_observados:
-                                existeias = 8;
+                                idEstado = (int)enumEstadoIteracion.Rev_gastos_completa;
                                 break;
                             case (int)enumEstadoIteracion.Carga_Observada:
-                                existeias = 7;
+                                idEstado = ConstantHelpers.ESTADO_ITERACION.GASTOS_CORREGIDOS_PENDIENTES_DE_APROBACION;
                                 break;
                         }
 
-                        if (RrhhBLL.GuardarGastosViajesEdicion(cvm.Socios, sesion.Iteracion.IdIteracion.Value, sesion.UserID, sesion.Proceso.IdProceso.Value, existeias))
+                        if (RrhhBLL.GuardarGastosViajesEdicion(cvm.Socios, sesion.Iteracion.IdIteracion.Value, sesion.UserID, sesion.Proceso.IdProceso.Value, idEstado))
                         {
 
                             Success(frmHome, "Se guardo correctamente la edición de los gastos. El proceso cambió de estado.");
@@ -549,7 +549,7 @@ namespace DistribucionUtilidades.Controllers
         public JsonResult GuardarRetenciones(CargaDeRetencionesVM crvm)
         {
             Sesion sesion = ObtenerSesion();
-            var existeias = 0;
+            var idEstado = 0;
             if ((sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.En_revision) ||
                 (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Importe_dolares_aprobado) ||
                 (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.Ret_observadas) ||
@@ -592,17 +592,17 @@ namespace DistribucionUtilidades.Controllers
                         switch (sesion.Iteracion.IdEstadoIteracion)
                         {
                             case (int)enumEstadoIteracion.Ret_observadas:
-                                existeias = 11;
+                                idEstado = ConstantHelpers.ESTADO_ITERACION.RETENCIONES_CORREGIDAS_PENDIENTES_DE_APROBACION;
                                 break;
                             case (int)enumEstadoIteracion.Gastos_y_ret_observados:
-                                existeias = 12;
+                                idEstado = (int)enumEstadoIteracion.Ret_corregidas;
                                 break;
                             case (int)enumEstadoIteracion.Rev_gastos_completa:
-                                existeias = 11;
+                                idEstado = ConstantHelpers.ESTADO_ITERACION.RETENCIONES_CORREGIDAS_PENDIENTES_DE_APROBACION;
                                 break;
                         }
 
-                        if (RrhhBLL.GuardarRetencionesEdicion(crvm.ExSocios, sesion.Iteracion.IdIteracion.Value, sesion.UserID, sesion.Proceso.IdProceso.Value, existeias))
+                        if (RrhhBLL.GuardarRetencionesEdicion(crvm.ExSocios, sesion.Iteracion.IdIteracion.Value, sesion.UserID, sesion.Proceso.IdProceso.Value, idEstado))
                         {
                             Success(frmHome, "Se guardo correctamente la edición de las retenciones.");
                             try
