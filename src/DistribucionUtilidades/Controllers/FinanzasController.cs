@@ -435,12 +435,12 @@ namespace DistribucionUtilidades.Controllers
         }
         public IActionResult ModalEdicionImpuestosRetenciones(string IdSocio, string EsSocio, string Impuestos, string Retenciones)
         {
-            QEdicionImpuestosRetenciones ViewData = new QEdicionImpuestosRetenciones();
-            ViewData.IdSocio = IdSocio;
-            ViewData.EsSocio = EsSocio;
-            ViewData.Impuestos = long.Parse(Impuestos);
-            ViewData.Retenciones = long.Parse(Retenciones);
-            return PartialView("_ModalEdicionImpuestosRetenciones", ViewData);
+            QEdicionImpuestosRetenciones data = new QEdicionImpuestosRetenciones();
+            data.IdSocio = IdSocio;
+            data.EsSocio = EsSocio;
+            data.Impuestos = long.Parse(Impuestos);
+            data.Retenciones = long.Parse(Retenciones);
+            return PartialView("_ModalEdicionImpuestosRetenciones", data);
         }
         public IActionResult ModalRechazarBonosRetiros()
         {
@@ -1090,7 +1090,7 @@ namespace DistribucionUtilidades.Controllers
                     try
                     {
                         //PRIMERO USAMOS IMPUESTOS REALES, PARA TENER LA LISTA DE SOCIOS Y SUS DDJJ, A MEDIDA Q RECORRO LA MISMA CALCULO EL IMPUESTO PARCIAL, LUEGO EL FINAL
-                        string word = "";
+                        string idPersonaAnterior = "";
                         var listaImpReal = IndependienteBLL.GetImpuestosRealesByIdProceso(sesion.Proceso.IdProceso.Value);
                         // AHORA NECESITO OBTENER SALDO INICIAL + IMPORTE DISTRIBUCION, TODO PARA PODER CALCULAR EL SALDO FINAL 
                         var listaImporteSaldoInicial = IndependienteBLL.GetSaldoInicialAndTotalDistribuido(sesion.Proceso.IdProceso.Value);
@@ -1110,7 +1110,7 @@ namespace DistribucionUtilidades.Controllers
                         }
                         foreach (AvanceDistribucion item in listaImpReal)
                         {
-                            if (word == item.IdPersona)
+                            if (idPersonaAnterior == item.IdPersona)
                             {
                                 if (!item.SocioEgreso)
                                 {
@@ -1176,8 +1176,8 @@ namespace DistribucionUtilidades.Controllers
                                     });
                                 }
                             }
-                            // reinicio el valor de word
-                            word = item.IdPersona;
+                            // reinicio el valor de idPersonaAnterior
+                            idPersonaAnterior = item.IdPersona;
                         }
                         return PartialView("_CargaAjustesEjercicio", vm);
                     }

@@ -529,8 +529,8 @@ namespace DistribucionUtilidades.Controllers
                             string cantidadRegistros = infoCuentas.Count().ToString("D7"); //Convertimos la cantidad de registros a un string de 7 caracteres, rellenando con 0 el lado izquierdo. 
                             ultimaFila = codigoUltimaFila + nroConvenio + cantidadRegistros + ultimaFilaVariosEnBlanco;
 
-                            string lados = "";
-                            string aaaaa = "";
+                            string filasDetalle = "";
+                            string nombreApellido = "";
                             string codigoRegistro = "1";
                             string codigoBanco = "32";
                             string codigoMonedaCuenta = "1";
@@ -546,8 +546,8 @@ namespace DistribucionUtilidades.Controllers
 
                             foreach (InfoCuentaSocioDTO item in infoCuentas)
                             {
-                                aaaaa = item.NombreApellido.PadRight(16).Substring(0, 16);
-                                lados += (aaaaa +
+                                nombreApellido = item.NombreApellido.PadRight(16).Substring(0, 16);
+                                filasDetalle += (nombreApellido +
                                 item.Cuil.ToString("D11") +
                                 fechaPagoString +
                                 (item.TipoDeCuenta ? "A" : "C") +
@@ -568,7 +568,7 @@ namespace DistribucionUtilidades.Controllers
                             }
 
                             //Aca va todo el TXT completo
-                            string archivoTXT = primerFila + "\r\n" + lados + ultimaFila;
+                            string archivoTXT = primerFila + "\r\n" + filasDetalle + ultimaFila;
                             //Generamos un id para guardar el txt en memoria local al navegador
                             string gId = Guid.NewGuid().ToString();
 
@@ -705,25 +705,25 @@ namespace DistribucionUtilidades.Controllers
                     {
                         if (!item.SocioEgreso)
                         {
-                            var lst = VM.AcumuladoSocios.Last();
-                            lst.Ganancias += item.Ganancias;
-                            lst.BienesPersonales += item.BienesPersonales;
-                            lst.SaldoDDJJGanancias += item.SaldoDDJJGanancias;
-                            lst.SaldoDDJJBienes += item.SaldoDDJJBienes;
-                            lst.SaldoDDJJCedular += item.SaldoDDJJCedular;
-                            lst.ImpuestoCedular += item.ImpuestoCedular;
-                            lst.ImporteTotal += item.ImporteTotal;
+                            var acumulado = VM.AcumuladoSocios.Last();
+                            acumulado.Ganancias += item.Ganancias;
+                            acumulado.BienesPersonales += item.BienesPersonales;
+                            acumulado.SaldoDDJJGanancias += item.SaldoDDJJGanancias;
+                            acumulado.SaldoDDJJBienes += item.SaldoDDJJBienes;
+                            acumulado.SaldoDDJJCedular += item.SaldoDDJJCedular;
+                            acumulado.ImpuestoCedular += item.ImpuestoCedular;
+                            acumulado.ImporteTotal += item.ImporteTotal;
                         }
                         else
                         {
-                            var lst = VM.AcumuladoExSocios.Last();
-                            lst.Ganancias += item.Ganancias;
-                            lst.BienesPersonales += item.BienesPersonales;
-                            lst.SaldoDDJJGanancias += item.SaldoDDJJGanancias;
-                            lst.SaldoDDJJBienes += item.SaldoDDJJBienes;
-                            lst.SaldoDDJJCedular += item.SaldoDDJJCedular;
-                            lst.ImpuestoCedular += item.ImpuestoCedular;
-                            lst.ImporteTotal += item.ImporteTotal;
+                            var acumulado = VM.AcumuladoExSocios.Last();
+                            acumulado.Ganancias += item.Ganancias;
+                            acumulado.BienesPersonales += item.BienesPersonales;
+                            acumulado.SaldoDDJJGanancias += item.SaldoDDJJGanancias;
+                            acumulado.SaldoDDJJBienes += item.SaldoDDJJBienes;
+                            acumulado.SaldoDDJJCedular += item.SaldoDDJJCedular;
+                            acumulado.ImpuestoCedular += item.ImpuestoCedular;
+                            acumulado.ImporteTotal += item.ImporteTotal;
                         }
                     }
                     else

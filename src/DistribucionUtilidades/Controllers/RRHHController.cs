@@ -778,8 +778,8 @@ namespace DistribucionUtilidades.Controllers
         public JsonResult CuentasValidadas(int idIteracion)
         {
             Sesion sesion = ObtenerSesion();
-            IteracionDTO iteraciones = sesion.Iteraciones.Where(xx => xx.IdIteracion == idIteracion && xx.IdEstadoIteracion == (int)enumEstadoIteracion.FechaPagoIngresada).FirstOrDefault();
-            if (iteraciones != null)
+            IteracionDTO iteracion = sesion.Iteraciones.Where(xx => xx.IdIteracion == idIteracion && xx.IdEstadoIteracion == (int)enumEstadoIteracion.FechaPagoIngresada).FirstOrDefault();
+            if (iteracion != null)
             {
                 try
                 {
@@ -846,8 +846,8 @@ namespace DistribucionUtilidades.Controllers
         public JsonResult GuardarConstanciaDePago(CargaNroConstanciaPagoVM cvm)
         {
             Sesion sesion = ObtenerSesion();
-            IteracionDTO iteraciones = sesion.Iteraciones.Where(xx => xx.IdIteracion == cvm.IdIteracion && xx.IdEstadoIteracion == (int)enumEstadoIteracion.CuentasValidadas).FirstOrDefault();
-            if (iteraciones != null)
+            IteracionDTO iteracion = sesion.Iteraciones.Where(xx => xx.IdIteracion == cvm.IdIteracion && xx.IdEstadoIteracion == (int)enumEstadoIteracion.CuentasValidadas).FirstOrDefault();
+            if (iteracion != null)
             {
                 try
                 {
@@ -972,13 +972,13 @@ namespace DistribucionUtilidades.Controllers
                     {
                         Success(frmHome, "Se guardo correctamente el registro de pago.");
 
-                        IList<AvanceDistribucionDTO> percent = GeneralBLL.ObtenerAvanceDistribucion(sesion.Proceso.IdProceso.Value);
-                        if (percent.Count > 0)
+                        IList<AvanceDistribucionDTO> avance = GeneralBLL.ObtenerAvanceDistribucion(sesion.Proceso.IdProceso.Value);
+                        if (avance.Count > 0)
                         {
-                            var totalChpParciales = percent.Sum(x => x.TotalSociosIteraciones);
-                            var totalSocios = percent.First().TotalSociosEjercicio;
+                            var totalSociosIteraciones = avance.Sum(x => x.TotalSociosIteraciones);
+                            var totalSocios = avance.First().TotalSociosEjercicio;
                             sesion = ObtenerSesion();
-                            if (totalChpParciales >= totalSocios && sesion.Iteraciones.Where(xx => xx.IdEstadoIteracion < (int)enumEstadoIteracion.Completado).Count() == 0)
+                            if (totalSociosIteraciones >= totalSocios && sesion.Iteraciones.Where(xx => xx.IdEstadoIteracion < (int)enumEstadoIteracion.Completado).Count() == 0)
                             {
                                 if (RrhhBLL.CambiarEstadoIteracionYProceso(sesion.Proceso.IdProceso.Value, IdIteracion))
                                 {

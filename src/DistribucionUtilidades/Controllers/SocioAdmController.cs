@@ -111,8 +111,8 @@ namespace DistribucionUtilidades.Controllers
         {
             try
             {
-                int prueba = BLL.SocioAdmBLL.VerificarRol(q.IdUsuario);
-                if (prueba == 0)
+                int rolesAsignados = BLL.SocioAdmBLL.VerificarRol(q.IdUsuario);
+                if (rolesAsignados == 0)
                 {
                     #region Alta
                     if (BLL.SocioAdmBLL.InsertAsignacionRol(q))
@@ -652,7 +652,7 @@ namespace DistribucionUtilidades.Controllers
             {
                 try
                 {
-                    var prueba = "";
+                    var idPersonaAnterior = "";
 
                     var cedulares = BLL.IndependienteBLL.GetImpuestosRealesByIdProceso(sesion.Proceso.IdProceso.Value);
                     var saldoIni = BLL.IndependienteBLL.GetSaldoInicialAndTotalDistribuido(sesion.Proceso.IdProceso.Value);
@@ -660,7 +660,7 @@ namespace DistribucionUtilidades.Controllers
 
                     foreach (var item in cedulares)
                     {
-                        if (prueba == item.IdPersona)
+                        if (idPersonaAnterior == item.IdPersona)
                         {
                             if (item.SocioEgreso == false)
                             {
@@ -726,7 +726,7 @@ namespace DistribucionUtilidades.Controllers
                                 });
                             }
                         }
-                        prueba = item.IdPersona;
+                        idPersonaAnterior = item.IdPersona;
                     }
 
 
