@@ -157,7 +157,6 @@ namespace DistribucionUtilidades.Controllers
         {
             var sesion = ObtenerSesion();
             Tools.TempMenssage.Clear();
-            Result result = new Result() { IsEverythingGood = false };
             IList<QImporteExcelSocios> List_importesSocio = new List<QImporteExcelSocios>();
 
             if (file != null)
@@ -269,8 +268,7 @@ namespace DistribucionUtilidades.Controllers
                 Response.StatusCode = 404;
                 Danger(frmCombo, "Error al obtener los ex/socios");
             }
-            var result = Json(new { ArrayStatements = data.ToArray() }, new JsonSerializerSettings());
-            return result;
+            return Json(new { ArrayStatements = data.ToArray() }, new JsonSerializerSettings());
         }
         public JsonResult AgregarSocio(string IdPersona)
         {
@@ -405,8 +403,8 @@ namespace DistribucionUtilidades.Controllers
                         {
                             if (item.Porcentaje != null)
                             {
-                                item.ImpuestosM = (long)Math.Round((decimal)impuestos * item.Porcentaje.Value);
-                                item.RetencionesM = (long)Math.Round((decimal)retenciones * item.Porcentaje.Value);
+                                item.ImpuestosM = (long)Math.Round(impuestos * item.Porcentaje.Value);
+                                item.RetencionesM = (long)Math.Round(retenciones * item.Porcentaje.Value);
                             }
                             item.SaldoInicial = item.Importe - item.Retiro - item.Bono - item.ImpuestosM - item.RetencionesM - item.AjusteEjercicioAnterior;
                         }
@@ -689,7 +687,7 @@ namespace DistribucionUtilidades.Controllers
                     //y necesito mostrarlo con mas decimales en el porcentaje
                     foreach(SocioImpuestosDTO item in ListaSocios)
                     {
-                        item.DistribucionParcial = (((decimal)item.SaldoParcial * 100) / (decimal)totalSaldoParcial) / 100;
+                        item.DistribucionParcial = (((decimal)item.SaldoParcial * 100) / totalSaldoParcial) / 100;
                     }
 
                     vm.Socios = ListaSocios.Where(x => !x.SocioEgreso).ToList();
@@ -1152,7 +1150,7 @@ namespace DistribucionUtilidades.Controllers
                                         ImpuestoCedular = item.ImpuestoCedular,
                                         SaldoInicial = listaImporteSaldoInicial.Where( i => i.IdPersona == item.IdPersona).Select(i => i.SaldoInicial).First(),
                                         ImporteDistribucion = listaImporteSaldoInicial.Where(i => i.IdPersona == item.IdPersona).Select(i => i.ImporteDistribucion).Sum(),
-                                        Ajuste = vm.Modo == "ALTA" ? (long) 0 : listaDataAjustes.Where(i => i.IdPersona == item.IdPersona).Select(i => i.Ajuste).First(),
+                                        Ajuste = vm.Modo == "ALTA" ? 0 : listaDataAjustes.Where(i => i.IdPersona == item.IdPersona).Select(i => i.Ajuste).First(),
                                         Observaciones = vm.Modo == "ALTA" ? "" : listaDataAjustes.Where(i => i.IdPersona == item.IdPersona).Select(i => i.Observaciones).First()
                                     });
                                 }
@@ -1171,7 +1169,7 @@ namespace DistribucionUtilidades.Controllers
                                         ImpuestoCedular = item.ImpuestoCedular,
                                         SaldoInicial = listaImporteSaldoInicial.Where(i => i.IdPersona == item.IdPersona).Select(i => i.SaldoInicial).First(),
                                         ImporteDistribucion = listaImporteSaldoInicial.Where(i => i.IdPersona == item.IdPersona).Select(i => i.ImporteDistribucion).Sum(),
-                                        Ajuste = vm.Modo == "ALTA" ? (long) 0 : listaDataAjustes.Where(i => i.IdPersona == item.IdPersona).Select(i => i.Ajuste).First(),
+                                        Ajuste = vm.Modo == "ALTA" ? 0 : listaDataAjustes.Where(i => i.IdPersona == item.IdPersona).Select(i => i.Ajuste).First(),
                                         Observaciones = vm.Modo == "ALTA" ? "" : listaDataAjustes.Where(i => i.IdPersona == item.IdPersona).Select(i => i.Observaciones).First()
                                     });
                                 }

@@ -102,8 +102,6 @@ namespace DistribucionUtilidades.Controllers
         {
             Sesion sesion = ObtenerSesion();
             Tools.TempMenssage.Clear();
-            Result result = new Result();
-            result.IsEverythingGood = false;
             IList<QBorradorImpuestosEstimadosExcel> datosExcel = new List<QBorradorImpuestosEstimadosExcel>();
 
             if (file != null)
@@ -245,11 +243,10 @@ namespace DistribucionUtilidades.Controllers
                 Response.StatusCode = 404;
                 Danger(frmHome, "Error al obtener los registros.");
             }
-            JsonResult Result = Json(new
+            return Json(new
             {
                 data = lst.ToArray()
             }, new JsonSerializerSettings());
-            return Result;
 
         }
 
@@ -286,11 +283,10 @@ namespace DistribucionUtilidades.Controllers
                 Response.StatusCode = 404;
                 Danger(frmHome, "Error al obtener los registros.");
             }
-            JsonResult Result = Json(new
+            return Json(new
             {
                 data = lst.ToArray()
             }, new JsonSerializerSettings());
-            return Result;
 
         }
 
@@ -322,11 +318,10 @@ namespace DistribucionUtilidades.Controllers
                 Response.StatusCode = 404;
                 Danger(frmCombo, "Error al obtener los Nombres");
             }
-            JsonResult Result = Json(new
+            return Json(new
             {
                 data = lst.ToArray()
             }, new JsonSerializerSettings());
-            return Result;
 
         }
 
@@ -639,11 +634,7 @@ namespace DistribucionUtilidades.Controllers
                     int idProceso = int.Parse(idProcesoParam);
                     List<ConsultaPagoDTO> data = BLL.IndependienteBLL.GetPagosSociosByProceso(idProceso);
 
-                    var iteraciones = data.GroupBy(element => element.IdIteracion).Select(groups =>
-                        {
-                            var firstGroup = groups.OrderBy(p => p.IdIteracion).First();
-                            return firstGroup;
-                        });
+                    var iteraciones = data.GroupBy(element => element.IdIteracion).Select(groups => groups.OrderBy(p => p.IdIteracion).First());
 
                     var GrillaPagos = iteraciones.ToList();
                     
@@ -862,8 +853,6 @@ namespace DistribucionUtilidades.Controllers
         {
             Sesion sesion = ObtenerSesion();
             Tools.TempMenssage.Clear();
-            Result result = new Result();
-            result.IsEverythingGood = false;
             IList<ImpuestosRealesSocioDTO> datosExcel = new List<ImpuestosRealesSocioDTO>();
 
             if (file != null)
@@ -1118,8 +1107,7 @@ namespace DistribucionUtilidades.Controllers
                 info = BLL.IndependienteBLL.GetInfoReciboSocio(id, iteracion, modo);
                 info.Descuentos = info.Retenciones + info.GastosViajes;
                 info.PagoEnPesos = modo;
-                string ImporteString = Tools.NumeroALetras(Convert.ToDouble(Math.Abs(info.ImporteNeto)));
-                info.ImporteString = ImporteString;
+                info.ImporteString = Tools.NumeroALetras(Convert.ToDouble(Math.Abs(info.ImporteNeto)));
                 info.Path = Startup.ContentRoot;
                 if (info.Socio != null && id == ObtenerSesion().UserID)
                 {
@@ -1154,8 +1142,7 @@ namespace DistribucionUtilidades.Controllers
                 Parallel.ForEach(infoRecibos, info =>
                 {
                     info.Descuentos = info.Retenciones + info.GastosViajes;
-                    string ImporteString = Tools.NumeroALetras(Convert.ToDouble(Math.Abs(info.ImporteNeto)));
-                    info.ImporteString = ImporteString;
+                    info.ImporteString = Tools.NumeroALetras(Convert.ToDouble(Math.Abs(info.ImporteNeto)));
                     info.Path = Startup.ContentRoot;
                     if (info.Socio != null)
                     {
@@ -1218,7 +1205,7 @@ namespace DistribucionUtilidades.Controllers
                 Sesion sesion = ObtenerSesion();
 
                 using PrincipalContext pc = new PrincipalContext(ContextType.Domain);
-                bool autenticado = Startup.IsDevelopment ? true : pc.ValidateCredentials(sesion.UserID, ((LogIn)panelVM.LogInDTO).Password);
+                bool autenticado = Startup.IsDevelopment ? true : pc.ValidateCredentials(sesion.UserID, panelVM.LogInDTO.Password);
 
                 if (!autenticado)
                 {
@@ -1284,8 +1271,6 @@ namespace DistribucionUtilidades.Controllers
         {
             Sesion sesion = ObtenerSesion();
             Tools.TempMenssage.Clear();
-            Result result = new Result();
-            result.IsEverythingGood = false;
             IList<PlanPagosImpuestosDTO> datosExcel = new List<PlanPagosImpuestosDTO>();
 
             if (file != null)
@@ -1483,7 +1468,7 @@ namespace DistribucionUtilidades.Controllers
                 using (MemoryStream mStream = new MemoryStream())
                 {
                     attachment.ContentStream.CopyTo(mStream);
-                    return File((mStream.ToArray()), attachment.ContentType.MediaType, attachment.Name);
+                    return File(mStream.ToArray(), attachment.ContentType.MediaType, attachment.Name);
                 }
             }
             catch (Exception e)
@@ -1513,7 +1498,7 @@ namespace DistribucionUtilidades.Controllers
                 using (MemoryStream mStream = new MemoryStream())
                 {
                     attachment.ContentStream.CopyTo(mStream);
-                    return File((mStream.ToArray()), attachment.ContentType.MediaType, attachment.Name);
+                    return File(mStream.ToArray(), attachment.ContentType.MediaType, attachment.Name);
                 }
             }
             catch (Exception e)
@@ -1534,8 +1519,7 @@ namespace DistribucionUtilidades.Controllers
             }
             memoryStream.Position = 0;
 
-            Attachment file = new Attachment(memoryStream, "adjunto.xlsx", "application/vnd.ms-excel");
-            return file;
+            return new Attachment(memoryStream, "adjunto.xlsx", "application/vnd.ms-excel");
         }
         #endregion
 

@@ -129,8 +129,7 @@ namespace DistribucionUtilidades.Controllers
             }
 
             stream.Position = 0;
-            Attachment data = new Attachment(stream, "adjunto.xlsx", "application/vnd.ms-excel");
-            return data;
+            return new Attachment(stream, "adjunto.xlsx", "application/vnd.ms-excel");
         }
 
         public void SaveMailAttachment(Attachment attachment)
@@ -181,7 +180,6 @@ namespace DistribucionUtilidades.Controllers
         {
             Sesion sesion = ObtenerSesion();
             Tools.TempMenssage.Clear();
-            Result result = new Result { IsEverythingGood = false };
             IList<SocioImporteDTO> lista = new List<SocioImporteDTO>();
             if (file != null)
             {
@@ -361,7 +359,6 @@ namespace DistribucionUtilidades.Controllers
         {
             Sesion sesion = ObtenerSesion();
             Tools.TempMenssage.Clear();
-            Result result = new Result { IsEverythingGood = false };
             IList<QGastosViajesExcel> lista = new List<QGastosViajesExcel>();
             List<SocioInfoDTO> socios = new List<SocioInfoDTO>();
 
@@ -372,8 +369,7 @@ namespace DistribucionUtilidades.Controllers
                 {
                     var list = Tools.GenericExtraerDatosExcel<QGastosViajesExcel>(file, lista).ToList();
                     socios = GeneralBLL.GetIdSociosYExSocios(sesion.Proceso.IdProceso.Value)
-                                                .Where(item => !item.ExSocio)
-                                                .Select(x => x).ToList();
+                                                .Where(item => !item.ExSocio).ToList();
                     var SociosImportesSubir = from Lista in list
                                               join sId in socios
                                               on Lista.IdPersona equals sId.IdPersona
@@ -496,11 +492,11 @@ namespace DistribucionUtilidades.Controllers
                     decimal minNoImponible;
                     if(sesion.Iteracion.EsDistribucionEnPesos.GetValueOrDefault() == false)
                     {
-                        minNoImponible = (decimal)_configuration.GetValue<int>("AppSettings:MINIMO_NO_IMPONIBLE") / sesion.Iteracion.TipoDeCambio.Value;
+                        minNoImponible = _configuration.GetValue<int>("AppSettings:MINIMO_NO_IMPONIBLE") / sesion.Iteracion.TipoDeCambio.Value;
                     }
                     else
                     {
-                        minNoImponible = (decimal)_configuration.GetValue<int>("AppSettings:MINIMO_NO_IMPONIBLE");
+                        minNoImponible = _configuration.GetValue<int>("AppSettings:MINIMO_NO_IMPONIBLE");
                     }
 
                     if (sesion.Iteracion.NroIteracion == 1)
@@ -514,7 +510,7 @@ namespace DistribucionUtilidades.Controllers
                     {
                         foreach (var item in vm.ExSocios)
                         {
-                            item.Retenciones = Convert.ToInt64((decimal)item.Importe * _configuration.GetValue<decimal>("AppSettings:IGGG"));
+                            item.Retenciones = Convert.ToInt64(item.Importe * _configuration.GetValue<decimal>("AppSettings:IGGG"));
                         }
                     }
                     vm.TotalExSocios = vm.ExSocios.Sum(item => item.Retenciones);

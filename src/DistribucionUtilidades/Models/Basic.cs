@@ -9,11 +9,6 @@ namespace DistribucionUtilidades.Models
         public string Message { get; set; }
     }
 
-    public class Result
-    {
-        public bool IsEverythingGood { get; set; }
-    }
-
     public class Basic
     {
         public int Id { get; set; }
