@@ -183,8 +183,7 @@ namespace DistribucionUtilidades.Controllers
         {
             try
             {
-                Sesion s = new Sesion();
-                s = SessionHelper.GetObjectFromJson<Sesion>(HttpContext.Session, "Sesion");
+                Sesion s = SessionHelper.GetObjectFromJson<Sesion>(HttpContext.Session, "Sesion");
                 s.Proceso = GeneralBLL.GetUltimoProcesoActivo();
                 s.Iteraciones.Clear();
                 s.Iteracion = null;

@@ -98,9 +98,8 @@ namespace DistribucionUtilidades.Controllers
                             CargaDeImportesVM.TotalExSocios = 0;
                             
                             //Validamos si es la primera vez que se usa este módulo o si es el segundo intento (caso especial)
-                            int cantEgresosEjercicioAnteriorCargados = 0;
 
-                            cantEgresosEjercicioAnteriorCargados = FinanzasBLL.ValidCargaInicial( sesion.Proceso.IdProceso.Value );
+                            int cantEgresosEjercicioAnteriorCargados = FinanzasBLL.ValidCargaInicial( sesion.Proceso.IdProceso.Value );
 
                             if ( cantEgresosEjercicioAnteriorCargados == 0 )
                             {
@@ -165,8 +164,7 @@ namespace DistribucionUtilidades.Controllers
                 {
                    List<QImporteExcelSocios> listaImportesExcel =
                         Tools.GenericExtraerDatosExcel<QImporteExcelSocios>(file, List_importesSocio).ToList();
-                    List<SocioImporteDTO> listaSociosExSocios = new List<SocioImporteDTO>();
-                    listaSociosExSocios = FinanzasBLL.GetAllSociosYExSocios();
+                    List<SocioImporteDTO> listaSociosExSocios = FinanzasBLL.GetAllSociosYExSocios();
                     IEnumerable<SocioImporteDTO> listaLinqs = listaImportesExcel.Join(listaSociosExSocios,
                                                 s => s.PersonaId, L => L.PersonaId, (L, s) => new SocioImporteDTO()
                                                 {

@@ -110,8 +110,7 @@ namespace DistribucionUtilidades.Controllers
                 {
                     // CARGO LOS DATOS DEL EXCEL EN LA LISTA Q
                     var lista = Tools.GenericExtraerDatosExcel<QBorradorImpuestosEstimadosExcel>(file, datosExcel).ToList();
-                    var BD = new List<SocioInfoDTO>();
-                    BD = BLL.GeneralBLL.GetIdSociosYExSocios(sesion.Proceso.IdProceso.Value);
+                    var BD = BLL.GeneralBLL.GetIdSociosYExSocios(sesion.Proceso.IdProceso.Value);
 
                     // JOIN PARA CONCATENAR LOS QUERIES Y HACER LA INSERCIÓN POR MASSIVE COPY
                     var insertSocios = from s in datosExcel
@@ -166,8 +165,7 @@ namespace DistribucionUtilidades.Controllers
 
         public IActionResult ModalInfoCuentaTordevik()
         {
-            InformacionTordevikDTO data = new InformacionTordevikDTO();
-            data = BLL.IndependienteBLL.GetInformacionCuentaTordevik();
+            InformacionTordevikDTO data = BLL.IndependienteBLL.GetInformacionCuentaTordevik();
 
             if (data == null)
             {
@@ -436,8 +434,7 @@ namespace DistribucionUtilidades.Controllers
         {
             try
             {
-                List<PagoAdeudadoDTO> data = new List<PagoAdeudadoDTO>();
-                data = BLL.IndependienteBLL.GetPagosAdeudados(true);
+                List<PagoAdeudadoDTO> data = BLL.IndependienteBLL.GetPagosAdeudados(true);
                 return PartialView("_DistribucionPesos", data);
             }
             catch (Exception e)
@@ -451,8 +448,7 @@ namespace DistribucionUtilidades.Controllers
         {
             try
             {
-                List<PagoAdeudadoDTO> data = new List<PagoAdeudadoDTO>();
-                data = BLL.IndependienteBLL.GetPagosAdeudados(false);
+                List<PagoAdeudadoDTO> data = BLL.IndependienteBLL.GetPagosAdeudados(false);
                 return PartialView("_DistribucionDolares", data);
             }
             catch (Exception e)
@@ -501,16 +497,14 @@ namespace DistribucionUtilidades.Controllers
 
                             string primerFila = "";
                             string cabecera = "*H2";
-                            string nroConvenio = "";
 
-                            nroConvenio = infoTordevik.NroConvenio.ToString("D6");
+                            string nroConvenio = infoTordevik.NroConvenio.ToString("D6");
                             string CUIT = infoTordevik.Cuit.ToString("D11");
                             string tipoCuenta = infoTordevik.TipoCuenta == (int)enumTipoCuentaSocio.Caja_Ahorro ? "A" : "C";
                             string monedaCuenta = "1";
                             string nroCuenta = infoTordevik.NroCuenta.ToString("D12");
                             string caracteresVacios = "00000000000000000000000000";
-                            string importe = "";
-                            importe = infoCuentas.Sum(x => x.Importe).ToString("D12") + "00"; //Le agregamos 00 al final por ser moneda con 2 decimales
+                            string importe = infoCuentas.Sum(x => x.Importe).ToString("D12") + "00"; //Le agregamos 00 al final por ser moneda con 2 decimales
                             string fechaPagoString = FechaPago.ToString("yyyyMMdd");
                             string variosEnBlanco = "";
                             variosEnBlanco = variosEnBlanco.PadRight(68, ' '); //Decimos que dentro de este string tenemos que poner 68 veces un vacio => ' '
@@ -663,8 +657,7 @@ namespace DistribucionUtilidades.Controllers
             Sesion sesion = ObtenerSesion();
             try
             {
-                IList<Basic> lista = new List<Basic>();
-                lista = BLL.GeneralBLL.GetEjercicios();
+                IList<Basic> lista = BLL.GeneralBLL.GetEjercicios();
                 VM.iLista = lista;
                 VM.nombre = identif;
                 VM.placeholder = "Seleccione Ejercicio...";
@@ -863,8 +856,7 @@ namespace DistribucionUtilidades.Controllers
                     var lista = Tools.GenericExtraerDatosExcel<ImpuestosRealesSocioDTO>(file, datosExcel).ToList();
                     if (lista.Select(x => x.Mes).First() == Mes)
                     {
-                        var BD = new List<ImpuestosRealesSocioDTO>();
-                        BD = BLL.IndependienteBLL.GetIdSociosYExSociosImpuestosReales(sesion.Proceso.IdProceso.Value);
+                        var BD = BLL.IndependienteBLL.GetIdSociosYExSociosImpuestosReales(sesion.Proceso.IdProceso.Value);
 
                         // JOIN PARA CONCATENAR LOS QUERIES Y HACER LA INSERCIÓN POR MASSIVE COPY
                         var insertSocios = from s in lista
@@ -1083,8 +1075,7 @@ namespace DistribucionUtilidades.Controllers
 
             try
             {
-                IList<InfoGeneralDescargaReciboDTO> lstGeneral = new List<InfoGeneralDescargaReciboDTO>();
-                lstGeneral = BLL.IndependienteBLL.GetDistribucionesPagadas(sesion.UserID);
+                IList<InfoGeneralDescargaReciboDTO> lstGeneral = BLL.IndependienteBLL.GetDistribucionesPagadas(sesion.UserID);
 
                 return PartialView("_DescargaDeRecibos", lstGeneral);
             }
@@ -1103,8 +1094,7 @@ namespace DistribucionUtilidades.Controllers
                 string id = HttpContext.Request.Query["id"];
                 int iteracion = int.Parse(HttpContext.Request.Query["iteracion"]);
                 bool modo = bool.Parse(HttpContext.Request.Query["modo"]);
-                InfoReciboSocioDTO info = new InfoReciboSocioDTO();
-                info = BLL.IndependienteBLL.GetInfoReciboSocio(id, iteracion, modo);
+                InfoReciboSocioDTO info = BLL.IndependienteBLL.GetInfoReciboSocio(id, iteracion, modo);
                 info.Descuentos = info.Retenciones + info.GastosViajes;
                 info.PagoEnPesos = modo;
                 info.ImporteString = Tools.NumeroALetras(Convert.ToDouble(Math.Abs(info.ImporteNeto)));
@@ -1279,8 +1269,7 @@ namespace DistribucionUtilidades.Controllers
                 {
                     // CARGO LOS DATOS DEL EXCEL EN LA LISTA Q
                     var lista = Tools.GenericExtraerDatosExcel<PlanPagosImpuestosDTO>(file, datosExcel).ToList();
-                    var BD = new List<SocioInfoDTO>();
-                    BD = BLL.GeneralBLL.GetIdSociosYExSocios(sesion.Proceso.IdProceso.Value);
+                    var BD = BLL.GeneralBLL.GetIdSociosYExSocios(sesion.Proceso.IdProceso.Value);
 
                     // JOIN PARA CONCATENAR LOS QUERIES Y HACER LA INSERCIÓN POR MASSIVE COPY
                     var insertSocios = from L in lista
@@ -1393,8 +1382,7 @@ namespace DistribucionUtilidades.Controllers
                 Sesion sesion = ObtenerSesion();
 
                 BasicVM vm = new BasicVM();
-                IList<Basic> listaTemp = new List<Basic>();
-                listaTemp = BLL.IndependienteBLL.GetMesesInformacionContableByIteracion(sesion.Iteracion.IdIteracion.Value)
+                IList<Basic> listaTemp = BLL.IndependienteBLL.GetMesesInformacionContableByIteracion(sesion.Iteracion.IdIteracion.Value)
                     .Select(u => new Basic()
                     {
                         Id = u.IdIteracion,

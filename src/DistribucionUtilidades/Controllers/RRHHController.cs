@@ -186,8 +186,7 @@ namespace DistribucionUtilidades.Controllers
                 try
                 {
                     var list = Tools.GenericExtraerDatosExcel<SocioImporteDTO>(file, lista).ToList();
-                    List<SocioImporteDTO> socios = new List<SocioImporteDTO>();
-                    socios = RrhhBLL.GetIdSociosYExSocios(sesion.Proceso.IdProceso.Value);
+                    List<SocioImporteDTO> socios = RrhhBLL.GetIdSociosYExSocios(sesion.Proceso.IdProceso.Value);
                     var SociosImportesSubir = from L in list
                                               join sId in socios
                                               on L.PersonaId equals sId.PersonaId
@@ -1046,9 +1045,7 @@ namespace DistribucionUtilidades.Controllers
                 string encabezado = "";
                 string headerID = "*H2";
 
-                string tordevikAccountNumber = "";
-
-                tordevikAccountNumber = infoCuentaTordevikDTO.NroConvenio.ToString("D6");
+                string tordevikAccountNumber = infoCuentaTordevikDTO.NroConvenio.ToString("D6");
 
                 string cuitEmpresa = infoCuentaTordevikDTO.Cuit.ToString("D11");
                 string tipoCuentaM = (infoCuentaTordevikDTO.TipoCuenta == (int)enumTipoCuentaSocio.Caja_Ahorro) ? "A" : "C";
@@ -1056,9 +1053,7 @@ namespace DistribucionUtilidades.Controllers
                 string cuentaM = infoCuentaTordevikDTO.NroCuenta.ToString("D12");
                 string reservado = "00000000000000000000000000";
 
-                string importeTotal = "";
-
-                importeTotal = (lista.Sum(x => x.Importe)).ToString("D12") + "00";
+                string importeTotal = (lista.Sum(x => x.Importe)).ToString("D12") + "00";
 
                 string fecha;
 

@@ -179,9 +179,7 @@ namespace DistribucionUtilidades.Controllers
                 {
                     ViewBag.TipoProceso = sesion.Proceso.TipoProceso;
 
-                    ValidacionImportesVM vm = new ValidacionImportesVM();
-
-                    vm = BLL.SocioAdmBLL.GetTotalImportes(sesion.Proceso.IdProceso.Value);
+                    ValidacionImportesVM vm = BLL.SocioAdmBLL.GetTotalImportes(sesion.Proceso.IdProceso.Value);
 
                     List<SocioImporteDTO> lista = BLL.SocioAdmBLL.GetImportesSociosYExSocios(sesion.Proceso.IdProceso.Value);
 
