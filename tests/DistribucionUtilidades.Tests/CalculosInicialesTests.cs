@@ -13,7 +13,7 @@ using Xunit;
 
 namespace DistribucionUtilidades.Tests
 {
-    // Envío a auditores, bonos y retiros, cálculos iniciales y su validación (issue 4)
+    // Envío a auditores, bonos y retiros, cálculos iniciales y su validación
     [Collection("App")]
     public class CalculosInicialesTests
     {

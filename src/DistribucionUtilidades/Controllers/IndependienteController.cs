@@ -151,7 +151,7 @@ namespace DistribucionUtilidades.Controllers
         }
         #endregion
 
-        #region Carga de informacion de cuentas Independiente para Sociuos
+        #region Carga de informacion de cuentas Independiente para Socios
 
         public IActionResult CargaInformacionCuentas()
         {
@@ -266,7 +266,7 @@ namespace DistribucionUtilidades.Controllers
             return PartialView("DDLBasicCombo", VM);
         }
 
-        #region Grilla de Carga de informacion de cuertas de Socios
+        #region Grilla de Carga de informacion de cuentas de Socios
 
         public JsonResult LlenarGrillaInfoSociosCuentas()
         {
@@ -423,7 +423,7 @@ namespace DistribucionUtilidades.Controllers
 
         #endregion
 
-        #region Descarga de Txts - Pagos a Sociuos
+        #region Descarga de Txts - Pagos a Socios
 
         public IActionResult CargarPagosAdeudados()
         {
@@ -596,7 +596,7 @@ namespace DistribucionUtilidades.Controllers
         }
         #endregion
 
-        #region Consulta de pagos a Sociuos - Acumulado
+        #region Consulta de pagos a Socios - Acumulado
 
         public IActionResult ConsultaDePagos()
         {
