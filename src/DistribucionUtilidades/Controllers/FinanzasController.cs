@@ -166,7 +166,7 @@ namespace DistribucionUtilidades.Controllers
                         Tools.GenericExtraerDatosExcel<QImporteExcelSocios>(file, List_importesSocio).ToList();
                     List<SocioImporteDTO> listaSociosExSocios = FinanzasBLL.GetAllSociosYExSocios();
                     IEnumerable<SocioImporteDTO> listaLinqs = listaImportesExcel.Join(listaSociosExSocios,
-                                                s => s.PersonaId, L => L.PersonaId, (L, s) => new SocioImporteDTO()
+                                                L => L.PersonaId, s => s.PersonaId, (L, s) => new SocioImporteDTO()
                                                 {
                                                     PersonaId = L.PersonaId, // el de la izquierda y el de la derecha
                                                     Socio = s.Socio,

@@ -660,7 +660,6 @@ namespace DistribucionUtilidades.Controllers
 
         public JsonResult GuardarFechaPago(DateTime fecha)
         {
-            StringBuilder mensaje = new StringBuilder();
             Sesion sesion = ObtenerSesion();
             if (sesion.Proceso.IdEstadoProceso == (int)enumEstadoProceso.EN_ITERACION && sesion.Iteracion.IdEstadoIteracion == (int)enumEstadoIteracion.CargaFechaPago)
             {
@@ -1191,7 +1190,6 @@ namespace DistribucionUtilidades.Controllers
                 var fromName = Startup.StaticConfig.GetValue<string>("EmailsSettings:DISPLAY");
                 var smtpServer = Startup.StaticConfig.GetValue<string>("EmailsSettings:SERVER");
                 MailAddress from = new MailAddress(fromAddress, fromName, Encoding.GetEncoding("iso-8859-1"));
-                bool enviarMail = Startup.StaticConfig.GetValue<bool>("EmailsSettings:SENDMAIL");
                 using (SmtpClient smtp = new SmtpClient("smtp.example.com"))
                 {
                     smtp.EnableSsl = false;
